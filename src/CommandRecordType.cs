@@ -1,0 +1,9 @@
+namespace BelviFen
+{
+    public enum CommandRecordType
+    {
+        None,
+        File,
+        Memory
+    }
+}

@@ -1,0 +1,10 @@
+namespace BelviFen
+{
+    public struct ConnectionInfo
+    {
+        public float ping;
+        public float packetLossPercentage;
+        public float sentKilobitsPerSec;
+        public float receivedKilobitsPerSec;
+    }
+}

@@ -1,0 +1,10 @@
+namespace BelviFen
+{
+    public enum ConnectionLogLevel
+    {
+        None,
+        Error,
+        Info,
+        Debug
+    }
+}

@@ -1,0 +1,9 @@
+namespace BelviFen
+{
+    public struct EndPointInfo
+    {
+        public float ping;
+        public int frameAdvantage;
+        public ConnectionInfo connectionInfo;
+    }
+}

@@ -1,0 +1,8 @@
+namespace BelviFen
+{
+    struct FrameChecksum
+    {
+        public int simulatedFrame;
+        public uint checksum;
+    }
+}

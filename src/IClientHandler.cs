@@ -1,0 +1,7 @@
+namespace BelviFen
+{
+    public interface IClientHandler : IPredictableHandler, INetworkHandler, IRecordableHandler
+    {
+        void OnStateChanged(NetClientState state);
+    }
+}

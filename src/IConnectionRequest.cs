@@ -1,0 +1,7 @@
+namespace BelviFen
+{
+    public interface IConnectionRequest
+    {
+        IClientConnection CreateClientConnection();
+    }
+}

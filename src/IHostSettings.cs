@@ -1,0 +1,7 @@
+namespace BelviFen
+{
+    public interface IHostSettings
+    {
+        IHostConnection CreateHostConnection();
+    }
+}

@@ -1,0 +1,9 @@
+namespace BelviFen
+{
+    interface INetObjectPoolable
+    {
+        bool isInPool { get; set; }
+        void ReleasedToPool();
+        GGUtil.GGDisposeSentinel sentinel { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using BelviFen.Serialization;
+
+namespace BelviFen
+{
+    public interface INetSerializable
+    {
+        void SerializeTo(ref NetSerializationBuffer buffer);
+        void DeserializeFrom(ref NetDeserializationBuffer buffer);
+    }
+}

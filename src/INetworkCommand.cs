@@ -1,0 +1,7 @@
+namespace BelviFen
+{
+    public interface INetworkCommand : INetworkData
+    {
+        bool isPredicted { get; }
+    }
+}

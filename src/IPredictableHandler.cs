@@ -1,0 +1,9 @@
+namespace BelviFen
+{
+    public interface IPredictableHandler : INetworkHandler
+    {
+        void PredictAhead();
+        void StorePredictableState();
+        void RollbackPredictedState();
+    }
+}

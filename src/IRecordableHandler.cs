@@ -1,0 +1,10 @@
+using BelviFen.Replay;
+using BelviFen.Serialization;
+
+namespace BelviFen
+{
+    public interface IRecordableHandler
+    {
+        ReplayHeader GetStateForRecord();
+    }
+}

@@ -1,0 +1,9 @@
+namespace BelviFen
+{
+    public enum LogLevel
+    {
+        Info,
+        Warning,
+        Error,
+    }
+}

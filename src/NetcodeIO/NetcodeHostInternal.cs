@@ -1,0 +1,4 @@
+using GGUtil;
+
+namespace BelviFen.NetcodeIO { 
+} 
