@@ -16,6 +16,7 @@ namespace BelviFen {
 		None, 
 		Serialization, 
 		Deserialization, 
+		Both, 
 	} 
 
 	public enum PacketDebugNoiseType { 

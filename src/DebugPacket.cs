@@ -223,7 +223,7 @@ namespace BelviFen
             }
 
             float noise;
-            if (settings.noiseType == DebugNoiseType.Random)
+            if (settings.noiseType == PacketDebugNoiseType.Random)
             {
                 noise = UnityEngine.Random.Range(-1f, 1f);
             }
@@ -258,7 +258,7 @@ namespace BelviFen
             }
 
             float noise;
-            if (settings.noiseType == DebugNoiseType.Random)
+            if (settings.noiseType == PacketDebugNoiseType.Random)
             {
                 noise = UnityEngine.Random.Range(-1f, 1f);
             }

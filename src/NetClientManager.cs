@@ -178,7 +178,9 @@ namespace BelviFen {
 
         while (Time.realtimeSinceStartup < targetTime && !_simulation.HasCaughtUp()) {
           var isSimulating = _simulation.CatchUpFrame();
-          if (isSimulating) {
+          // As in SimulateFrame, negative frames get no checksum; one stored for them would sit
+          // at the index of frame 0 onward and fail the host's check.
+          if (isSimulating && _simulation.simulationFrame >= 0) {
             frames++;
 
             var worldChecksum = _handler.CalculateWorldChecksum();
@@ -315,7 +317,7 @@ namespace BelviFen {
           if (_waitFramesRemaining > 0) {
             _waitFramesRemaining--;
           }
-          else if (numFrames < _settings.dropFrameAfterCount && _simulation.state != SimulationState.None) {
+          else if (numFrames < _settings.dropFrameAfterCount && _simulation.state != SimulationState.NotRunning) {
             // Only simulate a certain number of frames! There's no need to try to catch up if we can't keep up.
             SimulateFrame();
             numFrames++;
@@ -336,7 +338,7 @@ namespace BelviFen {
             }
           }
 
-          if (_networkFrame % _settings.sendPacketEvery == 0 && _simulation.state != SimulationState.None) {
+          if (_networkFrame % _settings.sendPacketEvery == 0 && _simulation.state != SimulationState.NotRunning) {
             _lastSentFrame = _clientQueue.readyFrame;
 
             var cmdData = new SerializationCommandData {
@@ -361,7 +363,7 @@ namespace BelviFen {
             _connection.ClientSendPacket(_packetBuffer, unreliableHeaderSize, NetQosType.Unreliable);
           }
 
-          if (_networkFrame % _settings.sendQualityReportEvery == 0 && _simulation.state != SimulationState.None) {
+          if (_networkFrame % _settings.sendQualityReportEvery == 0 && _simulation.state != SimulationState.NotRunning) {
             _infoManager.IncrementId();
             var unreliableHeaderSize = _connection.GetPacketHeaderSize(NetQosType.Unreliable);
 
@@ -524,8 +526,8 @@ namespace BelviFen {
           int sizeOffset = _connection.GetPacketHeaderSize(qos);
 
           PacketSubType type = _serializer.DeserializeUnreliablePacket(packet, packetSize, ref sizeOffset);
-          if (type == PacketSubType.CommandsSend) {
-            if (_simulation.state == SimulationState.None) {
+          if (type == PacketSubType.Commands) {
+            if (_simulation.state == SimulationState.NotRunning) {
               return;
             }
 

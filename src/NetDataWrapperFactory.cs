@@ -1,3 +1,4 @@
+using GGUtil;
 using System.Collections.Generic;
 
 namespace BelviFen

@@ -517,7 +517,7 @@ namespace BelviFen
                     int headerSize = _connection.GetPacketHeaderSize(qos);
                     var subType = _serializer.DeserializeUnreliablePacket(packet, packetSize, ref headerSize);
 
-                    if (subType == PacketSubType.CommandsFromClient) {
+                    if (subType == PacketSubType.Commands) {
 
                         _serializer.DeserializeCommandsFromClientPacket(_deserializedCmds, out int localFrameNumber, packet, packetSize, ref headerSize);
                         

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Unity.Collections;
+using BelviFen.Serialization;
 
 namespace BelviFen
 {

@@ -162,7 +162,7 @@ namespace BelviFen
 
             if (index != NO_CLIENT_INDEX)
             {
-                NetObjectPool<ClientCmds>.Release(_clientCmds.UnstableRemoveAt(index));
+                NetObjectPool<ClientCmds>.Release(NetUtil.UnstableRemoveAt(_clientCmds, index));
                 // If the only client still missing leaves, the frame becomes ready.
                 if (AreAllClientsReady()) _overallState = FrameStatus.Ready; // We could have just set the average state to ready
                 return true;

@@ -407,7 +407,7 @@ namespace BelviFen
                 case NetClientState.Disconnected:
                     // A reason already set by DisconnectAsync wins over the generic
                     // HostDisconnected.
-                    if (_disconnectReason == DisconnectReason.None)
+                    if (_disconnectReason == DisconnectReason.Unknown)
                     {
                         _disconnectReason = DisconnectReason.HostDisconnected;
                     }

@@ -60,7 +60,7 @@ namespace BelviFen.NetcodeIO
         if (connInfo.PrivateKey.Length != global::NetcodeIO.NET.NetcodeConstants.PRIVATE_KEY_BYTES)
         {
           throw new ArgumentException(
-            $"Private Key length not the correct length: Expect: {global::NetcodeIO.NET.NetcodeConstants.PRIVATE_KEY_BYTES} Actual: {connInfo.PrivateKey.Length}");
+            $"Private Key length not the correct length: Expect: {(global::NetcodeIO.NET.NetcodeConstants.PRIVATE_KEY_BYTES)} Actual: {connInfo.PrivateKey.Length}");
         }
       }
       else
@@ -135,7 +135,7 @@ namespace BelviFen.NetcodeIO
     {
       switch (qos)
       {
-        case NetQosType.ReliableOrdered:
+        case NetQosType.Reliable:
           return ReliableMsgBuilder.HEADER_SIZE;
 
         default:
@@ -147,7 +147,7 @@ namespace BelviFen.NetcodeIO
     {
       if (this._client.State == global::NetcodeIO.NET.ClientState.Connected)
       {
-        if (qos == NetQosType.ReliableOrdered)
+        if (qos == NetQosType.Reliable)
         {
           // Ordered-reliable packets get the builder's header written into the caller's buffer, so
           // callers must reserve GetHeaderSizeInBytes bytes.
@@ -174,7 +174,7 @@ namespace BelviFen.NetcodeIO
         for (int i = 0; i < numChunks; ++i)
         {
           int msgSize = this._reliableMsgBuilder.PopulateLargeChunk(data, dataSize, msg, i);
-          this._reliable.SendMessage(msg, msgSize, ReliableNetcode.QosType.ReliableOrdered);
+          this._reliable.SendMessage(msg, msgSize, ReliableNetcode.QosType.Reliable);
         }
 
         PacketPool.Release(msg);
@@ -283,7 +283,7 @@ namespace BelviFen.NetcodeIO
             case global::NetcodeIO.NET.ClientState.Disconnected:
             case global::NetcodeIO.NET.ClientState.ConnectionDenied:
             case global::NetcodeIO.NET.ClientState.ConnectionTimedOut:
-            case global::NetcodeIO.NET.ClientState.ConnectionResponseTimedOut:
+            case global::NetcodeIO.NET.ClientState.ChallengeResponseTimedOut:
               this.networkState = NetworkState.None;
               // A client that reached a terminal state cannot reconnect, so it is dropped and
               // IsConnected reports false.
@@ -291,7 +291,7 @@ namespace BelviFen.NetcodeIO
               break;
           }
 
-          this._onStateChanged?.Invoke(data.state);
+          this._onStateChanged?.Invoke((NetClientState)data.state);
         }
       }
 
@@ -328,16 +328,16 @@ namespace BelviFen.NetcodeIO
     {
       // Sequenced messages skip the builder, while all other reliable traffic carries its header
       // and may be a large-data chunk.
-      if (qos == ReliableNetcode.QosType.ReliableSequenced || qos == ReliableNetcode.QosType.UnreliableSequenced)
+      if (qos == ReliableNetcode.QosType.Unreliable || qos == ReliableNetcode.QosType.UnreliableOrdered)
       {
         this._onMsgReceived?.Invoke(datagram, datagramSize, (NetQosType)qos);
       }
       else
       {
         ReliableReceiveResult receiveRes = this._reliableMsgBuilder.ReceivedReliableDatagram(datagram, datagramSize);
-        if (receiveRes == ReliableReceiveResult.Normal)
+        if (receiveRes == ReliableReceiveResult.SendAsNormal)
         {
-          this._onMsgReceived?.Invoke(datagram, datagramSize, NetQosType.ReliableOrdered);
+          this._onMsgReceived?.Invoke(datagram, datagramSize, NetQosType.Reliable);
         }
         else if (receiveRes == ReliableReceiveResult.SendLargeData)
         {

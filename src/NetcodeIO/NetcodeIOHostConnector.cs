@@ -34,7 +34,7 @@ namespace BelviFen.NetcodeIO
             set
             {
                 _logLevel = value;
-                if (IsConnected()) _server.LogLevel = _logLevel;
+                if (IsConnected()) _server.LogLevel = (NetcodeLogLevel)_logLevel;
             }
         }
 
@@ -64,7 +64,7 @@ namespace BelviFen.NetcodeIO
                 settings.ProtocolID,
                 settings.PrivateKey);
 
-            _server.LogLevel = _logLevel;
+            _server.LogLevel = (NetcodeLogLevel)_logLevel;
             _server.Start();
 
             _server.OnClientConnected += OnClientConnected;
@@ -103,7 +103,7 @@ namespace BelviFen.NetcodeIO
 
         public int GetHeaderSizeInBytes(NetQosType qos)
         {
-            if (qos == NetQosType.ReliableOrdered)
+            if (qos == NetQosType.Reliable)
                 return ReliableMsgBuilder.HEADER_SIZE;
             return 0;
         }
@@ -111,7 +111,7 @@ namespace BelviFen.NetcodeIO
         public void SendPacket(ClientConnection client, byte[] packet, int packetSize, NetQosType qos)
         {
             var cd = _ccToData[client];
-            if (qos == NetQosType.ReliableOrdered)
+            if (qos == NetQosType.Reliable)
                 cd.reliableMsgBuilder.BeginNormalMsg(packet, packetSize, 0);
 
             cd.reliable.SendMessage(packet, packetSize, (ReliableNetcode.QosType) qos);
@@ -349,7 +349,7 @@ namespace BelviFen.NetcodeIO
             {
                 case ReliableReceiveResult.SendAsNormal:
                 {
-                    _onMsgFromClientCallback?.Invoke(client, datagram, datagramSize, NetQosType.ReliableOrdered);
+                    _onMsgFromClientCallback?.Invoke(client, datagram, datagramSize, NetQosType.Reliable);
                     break;
                 }
                 case ReliableReceiveResult.SendLargeData:

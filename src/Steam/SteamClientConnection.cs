@@ -182,7 +182,7 @@ namespace BelviFen.Steam
             else {
                 
                 ReliableReceiveResult receiveResult = _reliableMsgBuilder.ReceivedReliableDatagram( payload, length );
-                if( receiveResult == ReliableReceiveResult.AcceptedPacket ) {
+                if( receiveResult == ReliableReceiveResult.SendAsNormal ) {
                     _receivedData?.Invoke( payload, length, NetQosType.Reliable );
                 }
                 else if (receiveResult == ReliableReceiveResult.SendLargeData) {

@@ -308,7 +308,7 @@ namespace BelviFen.Steam
 
                     switch (reliableResult)
                     {
-                        case ReliableReceiveResult.ForwardRaw: // We still want to forward this RAW because most of NetcodeIO code path go through reliable msgs
+                        case ReliableReceiveResult.SendAsNormal: // We still want to forward this RAW because most of NetcodeIO code path go through reliable msgs
                             _receivedData?.Invoke(client, payload, length, NetQosType.Reliable);
                             break;
 

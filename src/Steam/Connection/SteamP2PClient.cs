@@ -44,7 +44,7 @@ namespace BelviFen.Steam.Connection
             if (result != RoomEnter.Success)
             {
                 Debug.LogError(string.Format("Failed to join lobby, result: {0}", result));
-                Disconnect(DisconnectReason.Failure);
+                Disconnect(DisconnectReason.CouldntConnect);
                 return;
             }
 
@@ -58,7 +58,7 @@ namespace BelviFen.Steam.Connection
 
         public void Disconnect()
         {
-            Disconnect(DisconnectReason.Requested);
+            Disconnect(DisconnectReason.GameInitiated);
         }
 
         public void SendPayload(byte[] payload, int payloadLength, P2PSend qos = P2PSend.Reliable)

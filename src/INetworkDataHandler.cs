@@ -1,0 +1,6 @@
+namespace BelviFen
+{
+    public interface INetworkDataHandler
+    {
+    }
+}

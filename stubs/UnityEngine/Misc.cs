@@ -1,0 +1,44 @@
+// Stand-in for small Unity namespaces the library imports (UnityEngine.Profiling,
+// UnityEngine.Assertions, UnityEngine.SceneManagement, AOT) so the library runs outside Unity;
+// not the engine. Written from the call sites (see GAPS.md A.2, A.4, A.8).
+
+namespace UnityEngine.Profiling
+{
+    // Created by the library but never begun/ended.
+    public sealed class CustomSampler
+    {
+        private CustomSampler()
+        {
+        }
+
+        public static CustomSampler Create(string name)
+        {
+            return new CustomSampler();
+        }
+    }
+}
+
+namespace UnityEngine.Assertions
+{
+    // Only so the imported namespace exists.
+    public static class Assert
+    {
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    // Only so the imported namespace exists.
+    public static class SceneManager
+    {
+    }
+}
+
+namespace AOT
+{
+    // Only so the imported namespace exists.
+    [System.AttributeUsage(System.AttributeTargets.Method)]
+    public class MonoPInvokeCallbackAttribute : System.Attribute
+    {
+    }
+}

@@ -1,0 +1,101 @@
+using System.Collections.Generic;
+using BelviFen.Serialization;
+using Xunit;
+
+namespace BelviFen.Tests
+{
+    public struct TestMessage : INetworkMessage
+    {
+        public int count;
+        public float speed;
+        public bool flag;
+        public ulong owner;
+        public NetObjHandle<string> target;
+
+        public void SerializeTo(ref NetSerializationBuffer buffer)
+        {
+            buffer.WriteInt(count, 12);
+            buffer.Write(speed);
+            buffer.WriteBool(flag);
+            buffer.Write(owner);
+            buffer.Write(target);
+        }
+
+        public void DeserializeFrom(ref NetDeserializationBuffer buffer)
+        {
+            count = buffer.ReadInt(12);
+            speed = buffer.Read<float>();
+            flag = buffer.ReadBool();
+            owner = buffer.Read<ulong>();
+            target = buffer.Read<NetObjHandle<string>>();
+        }
+    }
+
+    [DoNotAutoRegister]
+    public struct ManualMessage : INetworkMessage
+    {
+        public void SerializeTo(ref NetSerializationBuffer buffer) { }
+        public void DeserializeFrom(ref NetDeserializationBuffer buffer) { }
+    }
+
+    public class DataTypeTests
+    {
+        public DataTypeTests()
+        {
+            Engine.Start();
+        }
+
+        [Fact]
+        public void MessageRoundTripsThroughPacketWithEveryField()
+        {
+            string target = "the target";
+            NetObjectDatabase<string>.RegisterObject(target);
+            var sent = new TestMessage { count = 1234, speed = 2.5f, flag = true, owner = ulong.MaxValue - 3, target = NetObjectDatabase<string>.GetHandle(target) };
+            var serializer = new PacketSerializer();
+            var packet = new byte[256];
+
+            int size = serializer.SerializeMessagePacket(sent, packet, 3);
+            serializer.DeserializeMessagePacket(packet, size, 3, out INetDataWrapper wrapper);
+
+            var received = ((NetDataWrapper<TestMessage>)wrapper).data;
+            Assert.Equal(NetDataType.GetType<TestMessage>().id, wrapper.dataType.id);
+            Assert.Equal((1234, 2.5f, true, ulong.MaxValue - 3), (received.count, received.speed, received.flag, received.owner));
+            Assert.Same(target, received.target.GetObject());
+        }
+
+        [Fact]
+        public void DoNotAutoRegisterTypeHasNoIdUntilRegistered()
+        {
+            Assert.True(NetDataType.GetType<TestMessage>().isValid);
+            Assert.Throws<KeyNotFoundException>(() => NetDataType.GetType<ManualMessage>());
+
+            NetDataType.RegisterType<ManualMessage>();
+
+            var type = NetDataType.GetType<ManualMessage>();
+            Assert.True(type.isValid);
+            Assert.Equal(typeof(ManualMessage), type.type);
+        }
+
+        [Theory]
+        [InlineData(NetSerializationMode.Bit)]
+        [InlineData(NetSerializationMode.Byte)]
+        public void BufferRoundTripsInEachMode(NetSerializationMode mode)
+        {
+            var write = new NetSerializationBuffer(64, mode);
+            write.WriteBool(true);
+            write.WriteInt(93, 7);
+            write.WriteUInt(300, 9);
+            write.WriteBytes(new byte[] { 1, 2, 3 });
+            write.Write(7.25);
+
+            var read = new NetDeserializationBuffer(write.buffer, write.bytesWritten, mode);
+            Assert.True(read.ReadBool());
+            Assert.Equal(93, read.ReadInt(7));
+            Assert.Equal(300u, read.ReadUInt(9));
+            var bytes = new byte[3];
+            read.ReadBytes(bytes, 3);
+            Assert.Equal(new byte[] { 1, 2, 3 }, bytes);
+            Assert.Equal(7.25, read.Read<double>());
+        }
+    }
+}
