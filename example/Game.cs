@@ -71,6 +71,7 @@ namespace Example
         public ulong localPlayer = ClientConnection.HOST_ID;
         public bool predictCommands;
         public int mismatches;
+        public int frame = -1;
         public DisconnectReason? disconnectReason;
 
         private readonly Queue<int> _typed = new Queue<int>();
@@ -111,14 +112,18 @@ namespace Example
 
         public string Describe()
         {
-            return $"frame {manager.simulationFrame} totals [{string.Join(" ", totals.Select(t => $"{t.Key}={t.Value}"))}] checksum {CalculateWorldChecksum().worldChecksum}";
+            return $"frame {frame} totals [{string.Join(" ", totals.Select(t => $"{t.Key}={t.Value}"))}] checksum {CalculateWorldChecksum().worldChecksum}";
         }
 
         // INetworkHandler
         public void BeginFrame() { }
         public void BeforeCommands() { }
         public void AfterCommands() { }
-        public void UpdateSimulation() { }
+
+        public void UpdateSimulation()
+        {
+            frame = manager.simulationFrame;
+        }
 
         public void UpdateCommands()
         {

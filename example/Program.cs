@@ -6,7 +6,10 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using BelviFen;
+using BelviFen.NetcodeIO;
 using BelviFen.Replay;
+using BelviFen.Steam;
+using Steamworks;
 using GGUtil.FileIO;
 using UnityEngine;
 
@@ -19,6 +22,8 @@ namespace Example
     public static class Program
     {
         const int EXTRA_FRAMES = 120;
+        const uint PROTOCOL_ID = 0xBE1F;
+        const uint STEAM_APP_ID = 480;
         static readonly float DeltaTime = 1f / NetworkSettings.defaultSettings.framesPerSecond;
         static readonly MainThreadContext Context = new MainThreadContext();
         static string[] _args;
@@ -35,6 +40,8 @@ namespace Example
                     case "single": return Single();
                     case "replay": return Replay(args[1]);
                     case "local": return Local();
+                    case "host": return Host();
+                    case "join": return JoinSession();
                 }
             }
             catch (Exception e) when (e is InvalidDataException || e is NetworkBufferFullException)
@@ -42,7 +49,7 @@ namespace Example
                 Console.Error.WriteLine("error: " + e.Message);
                 return 1;
             }
-            Console.Error.WriteLine("usage: single|replay FILE|local [options] (see README)");
+            Console.Error.WriteLine("usage: single|replay FILE|local|host|join [options] (see README)");
             return 2;
         }
 
@@ -194,6 +201,84 @@ namespace Example
                 PrintRecord(managers[i]);
             }
             return 0;
+        }
+
+        static T Wait<T>(Task<T> task)
+        {
+            while (!task.IsCompleted) Context.RunPending();
+            return task.Result;
+        }
+
+        static byte[] Key() => Option("--key") is string hex ? Convert.FromHexString(hex) : null;
+
+        /// <summary>
+        /// Hosts over Netcode.IO or Steam; the game starts each joiner with StartClient.
+        /// </summary>
+        static int Host()
+        {
+            var host = new NetHostManager(Settings());
+            var game = new Game().Attach(host);
+            Net.SetManager(host);
+            IHostSettings hostSettings;
+            if (Option("--transport") == "steam")
+            {
+                SteamClient.Init(STEAM_APP_ID);
+                hostSettings = new SteamHostSettings();
+            }
+            else
+            {
+                hostSettings = new NetcodeIOHostSettings(new HostSettings {
+                    ipAddress = Option("--address", "127.0.0.1"), port = int.Parse(Option("--port", "40000")),
+                    numOfClients = int.Parse(Option("--clients", "1")), protocolId = PROTOCOL_ID, privateKey = Key() });
+            }
+            if (!Wait(host.HostAsync(hostSettings, game))) return 1;
+            if (host.connection is SteamHostConnection steam)
+            {
+                Console.WriteLine($"steam id {SteamClient.SteamId}");
+                Console.WriteLine($"lobby {Convert.ToHexString(new SteamHostConnectionData { lobby = steam.activeLobby.Value }.Serialize())}");
+            }
+            Console.WriteLine("hosting " + hostSettings);
+
+            Run(line => { if (int.TryParse(line, out int n)) game.Type(n); }, () => host.Update(DeltaTime));
+
+            Console.WriteLine(game.Describe());
+            host.Disconnect();
+            host.Dispose();
+            PrintRecord(host);
+            return 0;
+        }
+
+        /// <summary>
+        /// Joins a host over Netcode.IO or Steam.
+        /// </summary>
+        static int JoinSession()
+        {
+            var client = new NetClientManager(Settings());
+            var game = new Game().Attach(client);
+            Net.SetManager(client);
+            IConnectionRequest request;
+            if (Option("--transport") == "steam")
+            {
+                SteamClient.Init(STEAM_APP_ID);
+                var data = new SteamHostConnectionData();
+                data.Deserialize(Convert.FromHexString(Option("--lobby")));
+                request = new SteamConnectionRequest { Lobby = data.lobby, Host = ulong.Parse(Option("--host")) };
+            }
+            else
+            {
+                request = new NetcodeIOConnectionRequest(new ClientSettings {
+                    ipAddress = Option("--address", "127.0.0.1"), port = int.Parse(Option("--port", "40000")),
+                    protocolId = PROTOCOL_ID, privateKey = Key() }, 0);
+            }
+            var joined = Join(client, game, request);
+
+            Run(line => { if (int.TryParse(line, out int n)) game.Type(n); }, () => client.Update(DeltaTime));
+
+            Console.WriteLine(game.Describe());
+            if (client.IsConnected()) client.Disconnect();
+            client.Dispose();
+            PrintRecord(client);
+            return joined.IsCompletedSuccessfully && joined.Result ? 0 : 1;
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using UnityEngine;
 using Xunit;
@@ -18,7 +19,7 @@ namespace BelviFen.Tests
         public static void Start()
         {
             if (Interlocked.Exchange(ref _started, 1) == 1) return;
-            _ = typeof(Example.Game);
+            GC.KeepAlive(typeof(Example.Game).Assembly);
             PlayerLoop.RunInitializeOnLoadMethods();
         }
     }
