@@ -40,6 +40,7 @@ namespace Example
                     case "single": return Single();
                     case "replay": return Replay(args[1]);
                     case "local": return Local();
+                    case "replay-ui": return ReplayUi.Run();
                     case "host": return Host();
                     case "join": return JoinSession();
                 }
@@ -125,8 +126,8 @@ namespace Example
 
             manager.Stop();
             Console.WriteLine(game.Describe());
-            manager.Dispose();
             PrintRecord(manager);
+            manager.Dispose();
             return 0;
         }
 
@@ -196,9 +197,9 @@ namespace Example
             for (int i = 0; i < games.Count; i++)
             {
                 Environment.SetEnvironmentVariable("BELVIFEN_PERSISTENT_DATA_PATH", Path.Combine(dataPath, "peer" + i));
+                PrintRecord(managers[i]);
                 if (managers[i] is NetHostManager hostManager) hostManager.Dispose();
                 else ((NetClientManager)managers[i]).Dispose();
-                PrintRecord(managers[i]);
             }
             return 0;
         }
@@ -207,6 +208,25 @@ namespace Example
         {
             while (!task.IsCompleted) Context.RunPending();
             return task.Result;
+        }
+
+        /// <summary>
+        /// --latency MS, --drop PERCENT and --noise random|perlin (a quarter of each value).
+        /// </summary>
+        static PacketDebugSettings? DebugSettings()
+        {
+            if (Option("--latency") == null && Option("--drop") == null) return null;
+            float latency = float.Parse(Option("--latency", "0")), drop = float.Parse(Option("--drop", "0")) / 100f;
+            string noise = Option("--noise");
+            return new PacketDebugSettings {
+                additionalSimulatedLatency = latency, packetDropPercentage = drop,
+                noiseType = noise == "perlin" ? PacketDebugNoiseType.Perlin : PacketDebugNoiseType.Random,
+                latencyNoise = noise != null ? latency / 4 : 0, packetDropNoise = noise != null ? drop / 4 : 0 };
+        }
+
+        static void PrintPing(string peer, EndPointInfo info)
+        {
+            Console.WriteLine($"{peer}: ping {info.ping:0} ms, transport rtt {info.connectionInfo.ping:0} ms");
         }
 
         static byte[] Key() => Option("--key") is string hex ? Convert.FromHexString(hex) : null;
@@ -238,13 +258,15 @@ namespace Example
                 Console.WriteLine($"lobby {Convert.ToHexString(new SteamHostConnectionData { lobby = steam.activeLobby.Value }.Serialize())}");
             }
             Console.WriteLine("hosting " + hostSettings);
+            if (DebugSettings() is PacketDebugSettings debug) host.SetDebugSettings(debug);
 
             Run(line => { if (int.TryParse(line, out int n)) game.Type(n); }, () => host.Update(DeltaTime));
 
+            foreach (var client in host.clients) PrintPing("client " + client.id, host.GetConnectionInfo(client));
             Console.WriteLine(game.Describe());
             host.Disconnect();
-            host.Dispose();
             PrintRecord(host);
+            host.Dispose();
             return 0;
         }
 
@@ -271,13 +293,17 @@ namespace Example
                     protocolId = PROTOCOL_ID, privateKey = Key() }, 0);
             }
             var joined = Join(client, game, request);
+            // Set once joined: the world download is not sent through the simulated network.
+            if (DebugSettings() is PacketDebugSettings debug) joined.ContinueWith(t => { if (t.Result) client.SetDebugSettings(debug); }, TaskScheduler.FromCurrentSynchronizationContext());
 
             Run(line => { if (int.TryParse(line, out int n)) game.Type(n); }, () => client.Update(DeltaTime));
 
+            if (client.IsConnected()) PrintPing("host", client.GetConnectionInfo());
+            if (joined.IsFaulted) Console.WriteLine("join failed: " + joined.Exception.InnerException.Message);
             Console.WriteLine(game.Describe());
             if (client.IsConnected()) client.Disconnect();
-            client.Dispose();
             PrintRecord(client);
+            client.Dispose();
             return joined.IsCompletedSuccessfully && joined.Result ? 0 : 1;
         }
 

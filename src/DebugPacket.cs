@@ -105,11 +105,11 @@ namespace BelviFen
 
                 if (settings.minBufferCount > 0)
                 {
-                    // This buffered packet leaves client unset, unlike the latent one above.
                     var queuedPacket = new QueuedPacket
                     {
                         packet = PacketPool.Get(),
                         packetSize = packetSize,
+                        client = client,
                     };
                     MemUtil.MemCpy(queuedPacket.packet, packet, packetSize);
                     _bufferQueue.Add(queuedPacket);

@@ -829,17 +829,17 @@ namespace BelviFen {
 
     [System.Diagnostics.Conditional("DEVELOPMENT_BUILD"), System.Diagnostics.Conditional("UNITY_EDITOR")]
     public void SetDebugSettings(PacketDebugSettings debugSettings) {
-
+      _connection.SetDebugSettings(debugSettings);
     }
 
     [System.Diagnostics.Conditional("DEVELOPMENT_BUILD"), System.Diagnostics.Conditional("UNITY_EDITOR")]
     public void ClearDebugSettings() {
-
+      _connection.ClearDebugSettings();
     }
 
     [System.Diagnostics.Conditional("DEVELOPMENT_BUILD"), System.Diagnostics.Conditional("UNITY_EDITOR")]
     public void DebugClientDropNextPacket() {
-
+      _connection.DebugClientDropNextPacket();
     }
 
     [System.Diagnostics.Conditional("ENABLE_GG_SAFETY_CHKS")]

@@ -898,16 +898,19 @@ namespace BelviFen
         [Conditional("DEVELOPMENT_BUILD"), Conditional("UNITY_EDITOR")]
         public void SetDebugSettings(PacketDebugSettings debugSettings)
         {
+            _connection.SetDebugSettings(debugSettings);
         }
 
         [Conditional("DEVELOPMENT_BUILD"), Conditional("UNITY_EDITOR")]
         public void ClearDebugSettings()
         {
+            _connection.ClearDebugSettings();
         }
 
         [Conditional("DEVELOPMENT_BUILD"), Conditional("UNITY_EDITOR")]
         public void DebugDropNextPacket(ClientConnection client)
         {
+            _connection.DebugHostDropNextPacket(client);
         }
 
         [Conditional("DEVELOPMENT_BUILD"), Conditional("UNITY_EDITOR")]
@@ -915,6 +918,7 @@ namespace BelviFen
         {
             var clients = _connection.clients;
             for (int i = 0; i < clients.Count; ++i) {
+                _connection.DebugHostDropNextPacket(clients[i]);
             }
         }
 

@@ -228,14 +228,17 @@ namespace BelviFen.NetcodeIO
 
     public void SetDebugSettings(PacketDebugSettings settings)
     {
+      this._debug.SetDebugSettings(settings);
     }
 
     public void ClearDebugSettings()
     {
+      this._debug.ClearDebugSettings();
     }
 
     public void DebugDropNextPacket()
     {
+      this._debug.DebugClientDropNextPacket();
     }
 
     private void OnServerMessage(byte[] payload, int payloadSize)
@@ -306,9 +309,21 @@ namespace BelviFen.NetcodeIO
         while (this._queueHostMessages.Count > 0)
         {
           HostMessageData dat = this._queueHostMessages.Dequeue();
-          this._reliable.ReceivePacket(dat.payload, dat.payloadSize);
+          // The debug settings may drop the packet or hold it back until Update lets it out.
+          if (!this._debug.ClientOnHostPacketReceived(dat.payload, dat.payloadSize, false))
+          {
+            this._reliable.ReceivePacket(dat.payload, dat.payloadSize);
+          }
           global::NetcodeIO.NET.Utils.BufferPool.ReturnBuffer(dat.payload);
         }
+      }
+
+      this._debug.Update(deltaTime);
+      while (this._debug.HasNext())
+      {
+        QueuedPacket held = this._debug.GetNext();
+        this._reliable.ReceivePacket(held.packet, held.packetSize);
+        PacketPool.Release(held.packet);
       }
 
       this._reliable.Update();

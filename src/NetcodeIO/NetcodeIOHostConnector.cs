@@ -191,14 +191,17 @@ namespace BelviFen.NetcodeIO
 
         public void SetDebugSettings(PacketDebugSettings settings)
         {
+            _debug.SetDebugSettings(settings);
         }
 
         public void ClearDebugSettings()
         {
+            _debug.ClearDebugSettings();
         }
         
         public void DebugDropNextPacket(ClientConnection client)
         {
+            _debug.DebugHostDropNextPacket(client);
         }
 
         public bool IsConnected()
@@ -316,12 +319,24 @@ namespace BelviFen.NetcodeIO
                 {
                     var msg = _queueClientMessages.Dequeue();
                     var ccData = NetcodeIOUtil.CreateClientConnection(msg.client);
-                    if (_ccToData.TryGetValue(ccData, out var cd))
+                    // The debug settings may drop the packet or hold it back until Update lets it out.
+                    if (_ccToData.TryGetValue(ccData, out var cd) && !_debug.HostOnClientPacketReceived(ccData, msg.payload, msg.payloadSize, false))
                     {
                         cd.reliable.ReceivePacket(msg.payload, msg.payloadSize);
                     }
                     BufferPool.ReturnBuffer(msg.payload);
                 }
+            }
+
+            _debug.Update(deltaTime);
+            while (_debug.HasNext())
+            {
+                QueuedPacket held = _debug.GetNext();
+                if (_ccToData.TryGetValue(held.client, out var cd))
+                {
+                    cd.reliable.ReceivePacket(held.packet, held.packetSize);
+                }
+                BelviFen.Util.PacketPool.Release(held.packet);
             }
 
             foreach (var ccdata in _ccToData.Values)
