@@ -297,7 +297,7 @@ namespace BelviFen.Steam
             switch (qos)
             {
                 case P2PSend.Unreliable:
-                    _receivedData?.Invoke(client, payload, length, NetQosType.UnreliableOrdered); // Getting payload from Steam with Unreliable flag is just UnreliableOrdered because Steam does not provide a QOS mode that is both unreliable and unordered
+                    _receivedData?.Invoke(client, payload, length, NetQosType.Unreliable); // Steam's Unreliable is unreliable and unordered, and the host manager takes commands, quality reports and checksums only as Unreliable
                     break;
 
                 default:
