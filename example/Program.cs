@@ -50,7 +50,7 @@ namespace Example
                 Console.Error.WriteLine("error: " + e.Message);
                 return 1;
             }
-            Console.Error.WriteLine("usage: single|replay FILE|local|host|join [options] (see README)");
+            Console.Error.WriteLine("usage: single|replay FILE|local|host|join|replay-ui [options] (see README)");
             return 2;
         }
 
