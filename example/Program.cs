@@ -170,7 +170,7 @@ namespace Example
             games.Add(new Game { predictCommands = settings.enablePrediction }.Attach(host));
             managers.Add(host);
             Net.SetManager(host);
-            if (!host.HostAsync(new DummyHostSettings { HostID = "local", NumClients = numClients }, games[0]).Result) return 1;
+            if (!Wait(host.HostAsync(new DummyHostSettings { HostID = "local", NumClients = numClients }, games[0]))) return 1;
 
             for (int i = 1; i <= numClients; i++)
             {

@@ -62,12 +62,13 @@ namespace BelviFen.Connectors
 
         internal void SetState(NetClientState state)
         {
+            if (state == NetClientState.Connected) networkState = NetworkState.Client;
             if (state <= NetClientState.Disconnected)
             {
+                networkState = NetworkState.None;
                 _host = null;
                 _inbox.Clear();
             }
-            networkState = state == NetClientState.Connected ? NetworkState.Client : state <= NetClientState.Disconnected ? NetworkState.None : networkState;
             _onStateChanged?.Invoke(state);
         }
 
