@@ -105,14 +105,21 @@ namespace BelviFen.Tests
             Assert.True(replayGame.mismatches > 0);
         }
 
+        static string OldRecord(string prefix, int second) => $"replay-{prefix}-2020-01-01-00-00-0{second}.replay";
+
         [Fact]
         public void FileRecordsKeepNewestAndAppendAfterPause()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(GGFileIO.GetHandle(FileIOLocation.PersistentDataPath, NetGlobal.DEFAULT_RECORD_PATH + "x").path));
             string folder = Path.GetDirectoryName(GGFileIO.GetHandle(FileIOLocation.PersistentDataPath, NetGlobal.DEFAULT_RECORD_PATH + "x").path);
-            for (int i = 0; i < 8; i++) File.WriteAllText(Path.Combine(folder, $"replay-full-2020-01-01-00-00-0{i}.replay"), "old");
+            for (int i = 0; i < 8; i++)
+                foreach (string prefix in new[] { "full", "short" })
+                    File.WriteAllText(Path.Combine(folder, OldRecord(prefix, i)), "old");
+            var settings = Recording(CommandRecordType.File);
+            settings.includeShortRecord = true;
+            settings.shortRecordFrameLength = 60;
 
-            var (manager, game) = Start(Recording(CommandRecordType.File));
+            var (manager, game) = Start(settings);
             Play(manager, game, 2);
             manager.PauseCmdRecording();
             manager.ResumeCmdRecording();
@@ -122,9 +129,10 @@ namespace BelviFen.Tests
 
             string[] files = RecordFiles();
             Assert.Equal(6, files.Length);
-            Assert.Equal(new[] { 3, 4, 5, 6, 7 }, files.Take(5).Select(f => f[f.Length - 8] - '0'));
+            Assert.Equal(new[] { OldRecord("full", 6), OldRecord("full", 7), OldRecord("short", 6), OldRecord("short", 7) },
+                files.Select(Path.GetFileName).Where(f => f.Contains("-2020-")));
             var replayGame = new Game();
-            replayGame.LoadReplay(File.ReadAllBytes(files.Last()), 0).CompleteAll();
+            replayGame.LoadReplay(File.ReadAllBytes(files.Single(f => f.Contains("replay-full-") && !f.Contains("-2020-"))), 0).CompleteAll();
             Assert.Equal(7, replayGame.totals[ClientConnection.HOST_ID]);
             Assert.Equal(0, replayGame.mismatches);
         }

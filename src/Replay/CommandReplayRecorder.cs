@@ -22,6 +22,7 @@ namespace BelviFen.Replay {
         /// The newest MAX_REPLAYS files are kept, counting the ones about to be created.
         /// </summary>
         private const int MAX_REPLAYS = 6;
+        private const string TIMESTAMP_FORMAT = "yyyy-MM-dd-HH-mm-ss";
 
         private Stream _fullStream;
         private Stream _shortStream;
@@ -59,7 +60,7 @@ namespace BelviFen.Replay {
             this._includeShortRecord = includeShortRecord;
 
             //Add timestamp, and initialize write only streams
-            _timestamp = DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss");
+            _timestamp = DateTime.Now.ToString(TIMESTAMP_FORMAT);
             InitializeStreams(FileAccessType.WriteOnly, true);
         }
 
@@ -90,11 +91,10 @@ namespace BelviFen.Replay {
         }
 
         private static void DeleteExtraReplays(int maxSaves) {
-            //Get file paths, sort by file names with latest name first
+            //Get file paths, sort by the timestamp that ends every name (full and short alike), latest first,
+            //so deleting from index maxSaves onward drops the oldest files.
             FileIOHandle[] files = GetFileHandles();
-            // Names sort newest first by timestamp, so deleting from index maxSaves onward drops
-            // the oldest files.
-            files.Sort((x, y) => y.path.CompareTo(x.path));
+            files.Sort((x, y) => GetTimestamp(y).CompareTo(GetTimestamp(x)));
 
             //Delete all files after maxSaves
             for (int i = maxSaves; i < files.Length; i++) {
@@ -109,6 +109,11 @@ namespace BelviFen.Replay {
                     Debug.LogException(e);
                 }
             }
+        }
+
+        private static string GetTimestamp(FileIOHandle handle) {
+            string name = Path.GetFileNameWithoutExtension(handle.path);
+            return name.Substring(Math.Max(0, name.Length - TIMESTAMP_FORMAT.Length));
         }
 
         public static FileIOHandle[] GetFileHandles() {
