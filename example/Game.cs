@@ -38,7 +38,7 @@ namespace Example
     }
 
     /// <summary>
-    /// A text line sent between peers with SendMsg.
+    /// A number sent between peers with SendMsg.
     /// </summary>
     public struct ChatMessage : INetworkMessage
     {

@@ -89,7 +89,6 @@ namespace BelviFen.Tests
             };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
             foreach (var arg in args) start.ArgumentList.Add(arg);
-            start.Environment.Remove(SteamClient.PortEnvironmentVariable);
 
             var peer = new Peer { process = new Process { StartInfo = start } };
             peer.process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (peer.output) peer.output.Add(e.Data); };

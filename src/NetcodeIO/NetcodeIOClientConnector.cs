@@ -341,8 +341,8 @@ namespace BelviFen.NetcodeIO
 
     private void OnReceivedDatagram(byte[] datagram, int datagramSize, ReliableNetcode.QosType qos)
     {
-      // Sequenced messages skip the builder, while all other reliable traffic carries its header
-      // and may be a large-data chunk.
+      // Unreliable and UnreliableOrdered messages skip the builder, while reliable traffic carries its
+      // header and may be a large-data chunk.
       if (qos == ReliableNetcode.QosType.Unreliable || qos == ReliableNetcode.QosType.UnreliableOrdered)
       {
         this._onMsgReceived?.Invoke(datagram, datagramSize, (NetQosType)qos);

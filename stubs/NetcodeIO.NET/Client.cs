@@ -1,7 +1,6 @@
-// Working replacement for the NetcodeIO.NET library's Client, written from this project's callers
-// (src/NetcodeIO/NetcodeIOClientConnector.cs, GAPS.md A.10); not the original. Connect() starts a
-// background thread that runs the handshake over UDP with each server address of the token in turn,
-// then keeps the connection alive and times it out. Events are raised on that thread (and on the
+// Working replacement for the NetcodeIO.NET library's Client. Connect() starts a background thread
+// that runs the handshake over UDP with the token's (first) server address, then keeps the
+// connection alive and times it out. Events are raised on that thread (and on the
 // caller's thread for Connect() and Disconnect()).
 using System;
 using System.Buffers.Binary;
@@ -119,37 +118,13 @@ namespace NetcodeIO.NET
         {
             var buffer = new byte[Wire.MAX_DATAGRAM + 1];
             double timeout = token.TimeoutSeconds > 0 ? token.TimeoutSeconds : double.MaxValue;
-            ClientState end = ClientState.ConnectionRequestTimedOut;
-            for (int a = 0; a < token.Addresses.Length && session.Running; a++)
-            {
-                IPEndPoint server = token.Addresses[a];
-                session.Server = server;
-                if (a > 0)
-                {
-                    SetState(session, ClientState.SendingConnectionRequest);
-                }
-                Socket socket = null;
-                try
-                {
-                    socket = Wire.OpenSocket(new IPEndPoint(
-                        server.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
-                    session.Socket = socket;
-                    end = RunWithServer(session, server, socket, token, tokenBytes, buffer, timeout);
-                }
-                catch (SocketException)
-                {
-                    end = ClientState.ConnectionRequestTimedOut; // address family not available here, etc.
-                }
-                finally
-                {
-                    session.Socket = null;
-                    socket?.Close();
-                }
-                if (end != ClientState.ConnectionRequestTimedOut && end != ClientState.ConnectionDenied)
-                {
-                    break; // only these move on to the token's next server
-                }
-            }
+            IPEndPoint server = token.Addresses[0];
+            session.Server = server;
+            Socket socket = Wire.OpenSocket(new IPEndPoint(IPAddress.Any, 0));
+            session.Socket = socket;
+            ClientState end = RunWithServer(session, server, socket, token, tokenBytes, buffer, timeout);
+            session.Socket = null;
+            socket.Close();
             SetState(session, end);
         }
 

@@ -1,6 +1,5 @@
 // Working replacement for the NetcodeIO.NET library's shared types (NetcodeConstants, ClientState,
-// NetcodeLogLevel, Utils.BufferPool) plus the internal wire helpers used by Client and Server.
-// Written from this project's callers (src/NetcodeIO/*.cs, GAPS.md A.10); not the original library.
+// NetcodeLogLevel, Utils.BufferPool) plus the internal wire helpers (IPv4 UDP) used by Client and Server.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
@@ -129,9 +128,7 @@ namespace NetcodeIO.NET
                 {
                     return 0;
                 }
-                EndPoint any = socket.AddressFamily == AddressFamily.InterNetworkV6
-                    ? new IPEndPoint(IPAddress.IPv6Any, 0)
-                    : new IPEndPoint(IPAddress.Any, 0);
+                EndPoint any = new IPEndPoint(IPAddress.Any, 0);
                 int size = socket.ReceiveFrom(buffer, ref any);
                 from = (IPEndPoint)any;
                 return size;

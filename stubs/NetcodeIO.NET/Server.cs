@@ -1,8 +1,7 @@
-// Working replacement for the NetcodeIO.NET library's Server and RemoteClient, written from this
-// project's callers (src/NetcodeIO/NetcodeIOHostConnector.cs, NetcodeIOUtil.cs, GAPS.md A.10);
-// not the original. One UDP socket, one background thread that receives, runs the handshake
-// (request with token -> challenge -> response -> keep-alive = accepted), sends keep-alives and
-// times clients out. Events are raised on that thread (or on the caller's for Stop/Disconnect).
+// Working replacement for the NetcodeIO.NET library's Server and RemoteClient. One UDP socket, one
+// background thread that receives, runs the handshake (request with token -> challenge -> response
+// -> keep-alive = accepted), sends keep-alives and times clients out. Events are raised on that
+// thread (or on the caller's for Stop/Disconnect).
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
@@ -79,12 +78,8 @@ namespace NetcodeIO.NET
             {
                 throw new ArgumentException("Private key must be " + NetcodeConstants.PRIVATE_KEY_BYTES + " bytes");
             }
-            if (!IPAddress.TryParse(address, out IPAddress ip))
-            {
-                ip = Dns.GetHostAddresses(address)[0];
-            }
             _maxSlots = maxSlots;
-            _endPoint = new IPEndPoint(ip, port);
+            _endPoint = new IPEndPoint(IPAddress.Parse(address), port);
             _protocolID = protocolID;
             _privateKey = (byte[])privateKey.Clone();
             _slots = new RemoteClient[maxSlots];
@@ -280,10 +275,6 @@ namespace NetcodeIO.NET
             if (!_pending.TryGetValue(from, out PendingClient pending) ||
                 !CryptographicOperations.FixedTimeEquals(pending.Token.Mac, token.Mac))
             {
-                if (_pending.Count >= 4 * _maxSlots + 16)
-                {
-                    return;
-                }
                 pending = new PendingClient { Token = token };
                 pending.Challenge = BitConverter.ToUInt64(RandomNumberGenerator.GetBytes(8), 0);
                 _pending[from] = pending;

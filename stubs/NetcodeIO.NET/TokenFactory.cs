@@ -1,11 +1,9 @@
-// Working replacement for the NetcodeIO.NET library's TokenFactory and connect token, written from
-// this project's callers (src/NetcodeIO/NetcodeIOClientConnector.cs, GAPS.md A.10); not the original.
+// Working replacement for the NetcodeIO.NET library's TokenFactory and connect token.
 // Token = fields in the clear (so the client can read addresses and timeout) + HMAC-SHA256 over them
 // with the 32-byte private key: only a server holding that key and protocol id accepts it.
 using System;
 using System.Buffers.Binary;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 
 namespace NetcodeIO.NET
@@ -47,8 +45,6 @@ namespace NetcodeIO.NET
     {
         const ulong MAGIC = 0x314E4B4F54464E42; // "BFNTOKN1"
         const int MAC_BYTES = 32;
-        const int MAX_ADDRESSES = 32;
-        const int MAX_USER_DATA = 4096;
 
         public ulong ProtocolID;
         public long CreateTimestamp;
@@ -63,19 +59,7 @@ namespace NetcodeIO.NET
 
         public byte[] Write(byte[] key)
         {
-            if (Addresses == null || Addresses.Length == 0 || Addresses.Length > MAX_ADDRESSES)
-            {
-                throw new ArgumentException("A connect token needs 1.." + MAX_ADDRESSES + " server addresses");
-            }
-            if (UserData.Length > MAX_USER_DATA)
-            {
-                throw new ArgumentException("User data longer than " + MAX_USER_DATA + " bytes");
-            }
-            int size = 8 + 8 + 8 + 8 + 4 + 8 + 8 + 16 + 1 + 2 + UserData.Length + MAC_BYTES;
-            foreach (var address in Addresses)
-            {
-                size += 1 + address.Address.GetAddressBytes().Length + 2;
-            }
+            int size = 8 + 8 + 8 + 8 + 4 + 8 + 8 + 16 + 1 + Addresses.Length * (4 + 2) + 2 + UserData.Length + MAC_BYTES;
             var bytes = new byte[size];
             var span = bytes.AsSpan();
             int pos = 0;
@@ -90,9 +74,7 @@ namespace NetcodeIO.NET
             bytes[pos++] = (byte)Addresses.Length;
             foreach (var address in Addresses)
             {
-                byte[] ip = address.Address.GetAddressBytes();
-                bytes[pos++] = (byte)ip.Length;
-                ip.CopyTo(bytes, pos); pos += ip.Length;
+                address.Address.GetAddressBytes().CopyTo(bytes, pos); pos += 4;
                 BinaryPrimitives.WriteUInt16LittleEndian(span.Slice(pos), (ushort)address.Port); pos += 2;
             }
             BinaryPrimitives.WriteUInt16LittleEndian(span.Slice(pos), (ushort)UserData.Length); pos += 2;
@@ -122,19 +104,10 @@ namespace NetcodeIO.NET
                 token.ClientID = BinaryPrimitives.ReadUInt64LittleEndian(span.Slice(pos)); pos += 8;
                 pos += 16;
                 int count = span[pos++];
-                if (count == 0 || count > MAX_ADDRESSES)
-                {
-                    return null;
-                }
                 token.Addresses = new IPEndPoint[count];
                 for (int i = 0; i < count; i++)
                 {
-                    int ipLength = span[pos++];
-                    if (ipLength != 4 && ipLength != 16)
-                    {
-                        return null;
-                    }
-                    var ip = new IPAddress(span.Slice(pos, ipLength)); pos += ipLength;
+                    var ip = new IPAddress(span.Slice(pos, 4)); pos += 4;
                     int port = BinaryPrimitives.ReadUInt16LittleEndian(span.Slice(pos)); pos += 2;
                     token.Addresses[i] = new IPEndPoint(ip, port);
                 }
@@ -175,11 +148,8 @@ namespace NetcodeIO.NET
             }
             foreach (var address in Addresses)
             {
-                bool anyAddress = serverEndPoint.Address.Equals(IPAddress.Any) || serverEndPoint.Address.Equals(IPAddress.IPv6Any);
                 if (address.Port == serverEndPoint.Port &&
-                    (anyAddress || address.Address.Equals(serverEndPoint.Address) ||
-                     (address.Address.AddressFamily == AddressFamily.InterNetworkV6 && address.Address.IsIPv4MappedToIPv6 &&
-                      address.Address.MapToIPv4().Equals(serverEndPoint.Address))))
+                    (serverEndPoint.Address.Equals(IPAddress.Any) || address.Address.Equals(serverEndPoint.Address)))
                 {
                     return null;
                 }

@@ -1,6 +1,5 @@
-// Working replacement for the ReliableNetcode library's ReliableEndpoint and QosType, written from this
-// project's callers (src/NetcodeIO/NetcodeIOClientConnector.cs, NetcodeIOHostConnector.cs, GAPS.md
-// A.11/A.12); not the original. One message per packet. Every packet carries its sequence number, an
+// Working replacement for the ReliableNetcode library's ReliableEndpoint and QosType: a reliability
+// layer over unreliable datagrams. One message per packet. Every packet carries its sequence number, an
 // ack of the peer's packets (newest + 64-bit field, for RTT and loss) and a cumulative ack of reliable
 // messages (next expected id + 32-bit field). Reliable messages are resent from Update() until acked
 // and delivered once, in order. Time is wall clock (Stopwatch), not Update() calls. Single-threaded:
@@ -49,7 +48,6 @@ namespace ReliableNetcode
             public bool Acked;
         }
 
-        private readonly uint _index;
         private readonly Stopwatch _clock = Stopwatch.StartNew();
 
         // sending
@@ -79,13 +77,13 @@ namespace ReliableNetcode
         private long _receivedBytes;
         private double _statsStart;
 
-        public ReliableEndpoint() : this(0)
+        public ReliableEndpoint()
         {
         }
 
+        // The index only names the endpoint; nothing here reads it.
         public ReliableEndpoint(uint index)
         {
-            _index = index;
         }
 
         public float RTT => _rtt;                              // ms, smoothed

@@ -1,5 +1,5 @@
-// Stand-in for Steam / the Steamworks library, written for this project's callers (src/Steam/**).
-// It is not the real thing: it only has the members those callers use.
+// Stand-in for Steam's lobby and packet types (Steamworks binding): a lobby handle holds only its
+// id, and the lobby's state lives in SteamMatchmaking.
 
 using System.Collections.Generic;
 using System.Threading.Tasks;

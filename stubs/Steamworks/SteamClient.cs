@@ -1,6 +1,5 @@
-// Stand-in for Steam / the Steamworks library, written for this project's callers (src/Steam/**).
-// It is not the real thing: each process is one "Steam user", reachable through a UDP socket on
-// 127.0.0.1, and its SteamId is derived from that socket's port.
+// Stand-in for Steam and its Steamworks binding: each process is one Steam user, reachable through
+// a UDP socket on 127.0.0.1, and its SteamId is derived from that socket's port.
 
 using System;
 using System.Net;
@@ -11,9 +10,6 @@ namespace Steamworks
 {
     public static class SteamClient
     {
-        /// <summary>Stand-in only: the port to bind; any free port when unset.</summary>
-        public const string PortEnvironmentVariable = "STEAM_STANDIN_PORT";
-
         // SteamId = UserIdBase + port, so another process can find the user from the id alone.
         internal const ulong UserIdBase = 0x0110000000000000UL;
 
@@ -26,14 +22,13 @@ namespace Steamworks
 
         private static readonly object _sync = new object();
         private static Socket _socket;
-        private static Thread _receiveThread;
         private static volatile bool _running;
 
         public static SteamId SteamId { get; private set; }
 
         /// <summary>
-        /// Opens this user's socket on 127.0.0.1 (port from STEAM_STANDIN_PORT, or any free one).
-        /// Throws if the socket cannot be opened. A second call does nothing.
+        /// Opens this user's socket on any free port of 127.0.0.1. Throws if the socket cannot be
+        /// opened. A second call does nothing.
         /// </summary>
         public static void Init(uint appId)
         {
@@ -44,59 +39,14 @@ namespace Steamworks
                     return;
                 }
 
-                int port = 0;
-                string portText = Environment.GetEnvironmentVariable(PortEnvironmentVariable);
-                if (!string.IsNullOrEmpty(portText) && (!int.TryParse(portText, out port) || port <= 0 || port > 65535))
-                {
-                    throw new Exception(PortEnvironmentVariable + " is not a port number: " + portText);
-                }
-
                 Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                try
-                {
-                    socket.Bind(new IPEndPoint(IPAddress.Loopback, port));
-                }
-                catch (SocketException e)
-                {
-                    socket.Dispose();
-                    throw new Exception("Steam stand-in could not open 127.0.0.1:" + port + ": " + e.Message, e);
-                }
-
-                // Lets the receive thread notice Shutdown.
-                socket.ReceiveTimeout = 200;
+                socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
 
                 _socket = socket;
                 SteamId = UserIdBase + (ulong)((IPEndPoint)socket.LocalEndPoint).Port;
                 _running = true;
-                _receiveThread = new Thread(ReceiveLoop) { IsBackground = true, Name = "Steam stand-in receive" };
-                _receiveThread.Start();
+                new Thread(ReceiveLoop) { IsBackground = true, Name = "Steam stand-in receive" }.Start();
             }
-        }
-
-        /// <summary>
-        /// Stand-in only: leaves every lobby (telling the others), closes the socket and forgets
-        /// sessions and queued packets. Event handlers stay assigned.
-        /// </summary>
-        public static void Shutdown()
-        {
-            if (!_running)
-            {
-                return;
-            }
-
-            SteamMatchmaking.LeaveAll();
-
-            lock (_sync)
-            {
-                _running = false;
-            }
-
-            _receiveThread.Join();
-            _socket.Dispose();
-            _socket = null;
-            _receiveThread = null;
-            SteamId = default;
-            SteamNetworking.Reset();
         }
 
         internal static bool IsRunning => _running;
@@ -125,21 +75,16 @@ namespace Steamworks
 
         internal static bool Send(int port, byte[] datagram, int length)
         {
-            Socket socket = _socket;
-            if (!_running || socket == null || port <= 0)
+            if (!_running || port <= 0)
             {
                 return false;
             }
 
             try
             {
-                return socket.SendTo(datagram, 0, length, SocketFlags.None, new IPEndPoint(IPAddress.Loopback, port)) == length;
+                return _socket.SendTo(datagram, 0, length, SocketFlags.None, new IPEndPoint(IPAddress.Loopback, port)) == length;
             }
             catch (SocketException)
-            {
-                return false;
-            }
-            catch (ObjectDisposedException)
             {
                 return false;
             }
@@ -149,22 +94,17 @@ namespace Steamworks
         {
             byte[] buffer = new byte[65536];
 
-            while (_running)
+            while (true)
             {
-                EndPoint from = new IPEndPoint(IPAddress.Any, 0);
                 int size;
                 try
                 {
-                    size = _socket.ReceiveFrom(buffer, ref from);
+                    size = _socket.Receive(buffer);
                 }
                 catch (SocketException)
                 {
-                    // Timeouts, and on some systems "port unreachable" left by an earlier send.
+                    // On some systems "port unreachable" left by an earlier send.
                     continue;
-                }
-                catch (ObjectDisposedException)
-                {
-                    return;
                 }
 
                 if (size < HeaderSize)
@@ -172,13 +112,7 @@ namespace Steamworks
                     continue;
                 }
 
-                // The sender id must match the port the datagram came from.
                 SteamId sender = BitConverter.ToUInt64(buffer, 1);
-                if (PortOf(sender) != ((IPEndPoint)from).Port)
-                {
-                    continue;
-                }
-
                 byte[] body = new byte[size - HeaderSize];
                 Buffer.BlockCopy(buffer, HeaderSize, body, 0, body.Length);
 

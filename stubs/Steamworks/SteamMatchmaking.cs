@@ -1,6 +1,6 @@
-// Stand-in for Steam / the Steamworks library, written for this project's callers (src/Steam/**).
-// It is not the real thing: a lobby lives in its owner's process, and other users join and leave
-// it by control datagrams sent to the owner's socket.
+// Stand-in for Steam's lobbies (Steamworks binding): a lobby lives in its owner's process; other
+// users join and leave it by control datagrams to the owner's socket, and the owner tells the
+// members of joins and leaves.
 
 using System;
 using System.Collections.Generic;
@@ -55,7 +55,7 @@ namespace Steamworks
         public static Task<(Result result, Lobby? lobby)?> CreateLobbyAsync(int maxMembers)
         {
             int port = SteamClient.PortOf(SteamClient.SteamId);
-            if (!SteamClient.IsRunning || port == 0 || maxMembers < 1)
+            if (!SteamClient.IsRunning)
             {
                 return Task.FromResult<(Result result, Lobby? lobby)?>((Result.Fail, null));
             }
@@ -120,11 +120,6 @@ namespace Steamworks
             TaskCompletionSource<RoomEnter> reply = new TaskCompletionSource<RoomEnter>(TaskCreationOptions.RunContinuationsAsynchronously);
             lock (_sync)
             {
-                if (_lobbies.ContainsKey(lobbyId))
-                {
-                    return RoomEnter.Success;
-                }
-
                 _pendingJoins[lobbyId] = reply;
             }
 
@@ -134,10 +129,7 @@ namespace Steamworks
 
             lock (_sync)
             {
-                if (_pendingJoins.TryGetValue(lobbyId, out TaskCompletionSource<RoomEnter> pending) && pending == reply)
-                {
-                    _pendingJoins.Remove(lobbyId);
-                }
+                _pendingJoins.Remove(lobbyId);
             }
 
             return finished == reply.Task ? reply.Task.Result : RoomEnter.Error;
@@ -179,28 +171,9 @@ namespace Steamworks
             }
         }
 
-        internal static void LeaveAll()
-        {
-            List<ulong> ids;
-            lock (_sync)
-            {
-                ids = new List<ulong>(_lobbies.Keys);
-            }
-
-            foreach (ulong id in ids)
-            {
-                LeaveLobby(id);
-            }
-        }
-
         /// <summary>Called by the receive thread with the body after the common header.</summary>
         internal static void OnControl(SteamId sender, byte[] body)
         {
-            if (body.Length < 9)
-            {
-                return;
-            }
-
             byte op = body[0];
             ulong lobbyId = BitConverter.ToUInt64(body, 1);
 
@@ -216,10 +189,7 @@ namespace Steamworks
 
                 case OpMemberJoined:
                 case OpMemberLeft:
-                    if (body.Length >= 17)
-                    {
-                        HandleMemberChange(sender, lobbyId, BitConverter.ToUInt64(body, 9), op == OpMemberJoined);
-                    }
+                    HandleMemberChange(lobbyId, BitConverter.ToUInt64(body, 9), op == OpMemberJoined);
                     break;
             }
         }
@@ -233,14 +203,9 @@ namespace Steamworks
 
             lock (_sync)
             {
-                if (!_lobbies.TryGetValue(lobbyId, out LobbyState state) || state.Owner != SteamClient.SteamId)
+                if (!_lobbies.TryGetValue(lobbyId, out LobbyState state))
                 {
                     result = RoomEnter.DoesntExist;
-                }
-                else if (state.Members.Contains(sender))
-                {
-                    result = RoomEnter.Success;
-                    members = new List<ulong>(state.Members);
                 }
                 else if (state.Members.Count >= state.MaxMembers)
                 {
@@ -286,17 +251,8 @@ namespace Steamworks
 
         private static void HandleJoinReply(SteamId sender, ulong lobbyId, byte[] body)
         {
-            if (body.Length < 14 || SteamClient.PortOf(sender) != OwnerPortOf(lobbyId))
-            {
-                return;
-            }
-
             RoomEnter result = (RoomEnter)body[9];
             int count = BitConverter.ToInt32(body, 10);
-            if (count < 0 || body.Length < 14 + 8 * count)
-            {
-                return;
-            }
 
             TaskCompletionSource<RoomEnter> pending;
             lock (_sync)
@@ -327,7 +283,7 @@ namespace Steamworks
         /// A member's own leave (sent to the owner), or the owner's news of a member joining or
         /// leaving. The owner passes a member's leave on to the remaining members.
         /// </summary>
-        private static void HandleMemberChange(SteamId sender, ulong lobbyId, ulong member, bool joined)
+        private static void HandleMemberChange(ulong lobbyId, ulong member, bool joined)
         {
             List<ulong> relayTo = new List<ulong>();
 
@@ -338,20 +294,8 @@ namespace Steamworks
                     return;
                 }
 
-                bool fromOwner = sender == state.Owner;
-                bool selfLeave = !joined && member == sender;
-                if (!fromOwner && !selfLeave)
-                {
-                    return;
-                }
-
                 if (joined)
                 {
-                    if (state.Members.Contains(member))
-                    {
-                        return;
-                    }
-
                     state.Members.Add(member);
                 }
                 else

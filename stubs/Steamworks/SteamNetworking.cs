@@ -1,6 +1,5 @@
-// Stand-in for Steam / the Steamworks library, written for this project's callers (src/Steam/**).
-// It is not the real thing: P2P packets are UDP datagrams between 127.0.0.1 sockets, taken as
-// delivered in order; nothing is resent, whatever the P2PSend value.
+// Stand-in for Steam's peer-to-peer networking (Steamworks binding): P2P packets are UDP datagrams
+// between 127.0.0.1 sockets, taken as delivered in order; nothing is resent, whatever the P2PSend value.
 
 using System;
 using System.Collections.Concurrent;
@@ -11,9 +10,6 @@ namespace Steamworks
 {
     public static class SteamNetworking
     {
-        // Packets held per peer while its session request is unanswered; later ones are dropped.
-        private const int MaxHeldPerPeer = 1024;
-
         /// <summary>
         /// Raised, on the thread calling IsP2PPacketAvailable / ReadP2PPacket, for the first
         /// packet from a peer without a session. That peer's packets are held until
@@ -136,21 +132,6 @@ namespace Steamworks
             _incoming.Enqueue(new Incoming { Event = raise });
         }
 
-        internal static void Reset()
-        {
-            while (_incoming.TryDequeue(out _))
-            {
-            }
-
-            lock (_sync)
-            {
-                _sessions.Clear();
-                _requested.Clear();
-                _held.Clear();
-                _ready.Clear();
-            }
-        }
-
         private static void OpenSession(SteamId user)
         {
             lock (_sync)
@@ -208,10 +189,7 @@ namespace Steamworks
                                 _held.Add(item.From, held);
                             }
 
-                            if (held.Count < MaxHeldPerPeer)
-                            {
-                                held.Add(item);
-                            }
+                            held.Add(item);
 
                             raiseRequest = _requested.Add(item.From);
                         }

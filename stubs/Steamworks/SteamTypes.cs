@@ -1,6 +1,5 @@
-// Stand-in for Steam / the Steamworks library, written for this project's callers (src/Steam/**).
-// It is not the real thing: it only has the members those callers use, and runs every "Steam user"
-// as a UDP socket on 127.0.0.1 (see SteamClient.cs).
+// Stand-in for Steam's ids, users and result codes (Steamworks binding): every Steam user is a UDP
+// socket on 127.0.0.1, and its id names that socket's port (see SteamClient.cs).
 
 namespace Steamworks
 {

@@ -1,6 +1,4 @@
-// Stand-in for TextMesh Pro's TMPro text components so the library runs outside Unity; not TextMesh
-// Pro. Written from the call sites in src/Replay/UI/CommandReplayUI.cs (see GAPS.md A.6). The
-// components only keep the text set on them.
+// Stand-in for TextMesh Pro's input field and text components: they only keep the text set on them.
 using UnityEngine.UI;
 
 namespace TMPro

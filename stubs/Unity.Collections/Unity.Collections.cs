@@ -1,5 +1,4 @@
-// Stand-in for Unity's Unity.Collections package (ListExtensions, LowLevel.Unsafe.UnsafeUtility)
-// so the library runs outside Unity; not the package. Written from the call sites (see GAPS.md A.5).
+// Stand-in for Unity's Unity.Collections package (ListExtensions, LowLevel.Unsafe.UnsafeUtility).
 // Sizes are the managed struct sizes (sizeof(T)); copies are raw, unaligned memory copies.
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
-// Stand-in for the Unity engine's UnityEngine core statics (Debug, Mathf, Random, Time, Application)
-// and the attributes the library uses, so the library runs outside Unity; not the engine.
-// Written from the library's call sites (see GAPS.md A.1).
+// Stand-in for the Unity engine's core statics (Debug, Mathf, Random, Time, Application) and the
+// attributes the library uses: logs go to the console, paths come from the environment.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -143,25 +142,12 @@ namespace UnityEngine
 
     public static class Time
     {
-        private static readonly double _startOffset = SecondsSinceProcessStart();
         private static readonly Stopwatch _stopwatch = Stopwatch.StartNew();
 
+        // Counted from the first use here.
         public static float realtimeSinceStartup
         {
-            get { return (float)(_startOffset + _stopwatch.Elapsed.TotalSeconds); }
-        }
-
-        private static double SecondsSinceProcessStart()
-        {
-            try
-            {
-                double s = (DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds;
-                return s > 0 ? s : 0;
-            }
-            catch (Exception)
-            {
-                return 0;
-            }
+            get { return (float)_stopwatch.Elapsed.TotalSeconds; }
         }
     }
 

@@ -1,6 +1,5 @@
 // Stand-in for small Unity namespaces the library imports (UnityEngine.Profiling,
-// UnityEngine.Assertions, UnityEngine.SceneManagement, AOT) so the library runs outside Unity;
-// not the engine. Written from the call sites (see GAPS.md A.2, A.4, A.8).
+// UnityEngine.Assertions, UnityEngine.SceneManagement, AOT): the one type each needs to exist.
 
 namespace UnityEngine.Profiling
 {

@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine's scene objects (Object, GameObject, Component, Behaviour,
-// MonoBehaviour, Coroutine, CanvasGroup) so the library runs outside Unity; not the engine.
-// Written from the library's call sites (see GAPS.md A.1). Objects only keep the state set on them;
-// Start/Update and coroutines are run by PlayerLoop.RunFrame (PlayerLoop.cs).
+// MonoBehaviour, Coroutine, CanvasGroup). Objects only keep the state set on them; Start/Update
+// and coroutines are run by PlayerLoop.RunFrame (PlayerLoop.cs).
 using System.Collections;
 using System.Collections.Generic;
 
@@ -9,8 +8,6 @@ namespace UnityEngine
 {
     public class Object
     {
-        public string name { get; set; }
-
         internal bool destroyed;
 
         // Takes effect at once (Unity waits for the end of the frame).
@@ -34,9 +31,9 @@ namespace UnityEngine
         private readonly List<Component> _components = new List<Component>();
         private bool _activeSelf = true;
 
+        // The name is not kept: nothing reads it.
         public GameObject(string name)
         {
-            this.name = name;
         }
 
         public bool activeSelf
@@ -54,7 +51,6 @@ namespace UnityEngine
         {
             T component = new T();
             component.gameObject = this;
-            component.name = name;
             _components.Add(component);
             if (component is MonoBehaviour behaviour)
             {

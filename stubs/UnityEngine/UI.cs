@@ -1,6 +1,5 @@
-// Stand-in for Unity's UI libraries (UnityEngine.UI, UnityEngine.EventSystems, UnityEngine.Events)
-// so the library runs outside Unity; not the engine. Written from the call sites in
-// src/Replay/UI/CommandReplayUI.cs (see GAPS.md A.3). Widgets only keep the state set on them.
+// Stand-in for Unity's UI libraries (UnityEngine.UI, UnityEngine.EventSystems, UnityEngine.Events):
+// widgets only keep the state set on them, and a button's click calls its listeners.
 using System.Collections.Generic;
 
 namespace UnityEngine.Events
