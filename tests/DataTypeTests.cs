@@ -97,5 +97,37 @@ namespace BelviFen.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, bytes);
             Assert.Equal(7.25, read.Read<double>());
         }
+
+        [Fact]
+        public void BitBufferIsDoneAfterItsBytes()
+        {
+            var write = new NetSerializationBuffer(64, NetSerializationMode.Bit);
+            write.Write(5);
+            write.Write(6);
+
+            var read = new NetDeserializationBuffer(write.buffer, write.bytesWritten, NetSerializationMode.Bit);
+            var values = new List<int>();
+            while (!read.isDone) values.Add(read.Read<int>());
+            Assert.Equal(new[] { 5, 6 }, values);
+        }
+
+        [Fact]
+        public void ByteBufferEndsAtItsSizeNotItsArray()
+        {
+            var write = new NetSerializationBuffer(64, NetSerializationMode.Byte);
+            write.Write(5);
+
+            var read = new NetDeserializationBuffer(write.buffer, write.bytesWritten, NetSerializationMode.Byte);
+            Assert.Equal(5, read.Read<int>());
+            Assert.Throws<NetworkBufferFullException>(() => read.Read<int>());
+        }
+
+        [Fact]
+        public void BitBufferWriteThatDoesNotFitThrows()
+        {
+            var write = new NetSerializationBuffer(2, NetSerializationMode.Bit);
+            Assert.Throws<NetworkBufferFullException>(() => write.Write(5));
+            Assert.Throws<NetworkBufferFullException>(() => write.WriteBytes(new byte[3]));
+        }
     }
 }

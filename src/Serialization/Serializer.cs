@@ -29,7 +29,7 @@ namespace BelviFen.Serialization {
     /// <summary>
     /// Whether or not we are drained of all data
     /// </summary>
-    public bool isDone => (_position >= _buffer.Length);
+    public bool isDone => (bytesRead >= _bufferSize);
     /// <summary>
     /// Total number of bytes we've read
     /// </summary>
@@ -44,8 +44,8 @@ namespace BelviFen.Serialization {
       if (mode == NetSerializationMode.Bit) {
         _buffer = buffer;
       } else {
-        _buffer = new byte[buffer.Length];
-        MemUtil.MemCpy(_buffer, buffer, buffer.Length);
+        _buffer = new byte[bufferSize];
+        MemUtil.MemCpy(_buffer, buffer, bufferSize);
       }
       _bitPosition = 0;
       _position = 0;
@@ -426,6 +426,7 @@ namespace BelviFen.Serialization {
         }
       } else {
         var size = UnsafeUtility.SizeOf<T>();
+        VerifyHasSpace(typeof(T), size * 8);
         int offset_from_byte = _bitPosition % 8;
         int posInBuffer = _bitPosition / 8;
 
@@ -495,6 +496,7 @@ namespace BelviFen.Serialization {
         return;
       }
 
+      VerifyHasSpace(typeof(byte[]), bytesLength * 8);
       int offset_from_byte = _bitPosition % 8;
       int posInBuffer = _bitPosition / 8;
 
@@ -665,7 +667,6 @@ namespace BelviFen.Serialization {
     }
     #endregion
 
-    [Conditional("ENABLE_GG_SAFETY_CHKS")]
     void VerifyHasSpace(Type type, int bitsNeeded) {
       if ((bitsNeeded + _bitPosition) > (_buffer.Length * 8)) {
         throw new NetworkBufferFullException($"Cannot fit {type.Name} into buffer. Bits Needed: {bitsNeeded} Bits Remaining: {_buffer.Length * 8 - _bitPosition}");
