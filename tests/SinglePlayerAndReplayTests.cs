@@ -138,6 +138,33 @@ namespace BelviFen.Tests
         }
 
         [Fact]
+        public void MemoryRecordKeepsFramesAcrossPause()
+        {
+            var (manager, game) = Start(Recording(CommandRecordType.Memory));
+            Play(manager, game, 2);
+            manager.PauseCmdRecording();
+            manager.ResumeCmdRecording();
+            Play(manager, game, 5);
+            manager.Stop();
+
+            var replayGame = new Game();
+            replayGame.LoadReplay(manager.GetFullRecordBytes(), 0).CompleteAll();
+            Assert.Equal(7, replayGame.totals[ClientConnection.HOST_ID]);
+            Assert.Equal(0, replayGame.mismatches);
+        }
+
+        [Fact]
+        public void SnapshotAtRecordStartHasTheRecordBytesOnly()
+        {
+            var (manager, game) = Start(Recording(CommandRecordType.Memory));
+            Play(manager, game, 1, 2);
+            manager.Stop();
+            byte[] record = manager.GetFullRecordBytes();
+
+            Assert.Equal(record, new Game().LoadReplay(record, 0).GetSnapshotAtCurrentFrame());
+        }
+
+        [Fact]
         public void SnapshotReplaysToSameTotals()
         {
             var (manager, game) = Start(Recording(CommandRecordType.Memory));

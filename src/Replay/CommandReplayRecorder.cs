@@ -130,11 +130,13 @@ namespace BelviFen.Replay {
                 _fullStream.Flush();
                 _fullStream.Close();
                 _fullStream.Dispose();
+                _fullStream = null;
             }
             if (_shortStream != null) { 
                 _shortStream.Flush();
                 _shortStream.Close();
                 _shortStream.Dispose();
+                _shortStream = null;
             }
         }
 
@@ -143,9 +145,9 @@ namespace BelviFen.Replay {
         /// Use when saving a replay.
         /// </summary>
         public void PauseRecording() {
-            // The streams are closed but the file names are kept, so ResumeRecording can reopen
-            // the same files.
-            Dispose();
+            // File streams are closed but the file names are kept, so ResumeRecording can reopen
+            // the same files; memory streams stay open, as their data lives only in them.
+            if (_type == CommandRecordType.File) Dispose();
         }
 
         /// <summary>
@@ -155,7 +157,7 @@ namespace BelviFen.Replay {
         public void ResumeRecording() {
             // Files are reopened for read and write without deleting others, then each stream
             // moves to its end to append.
-            InitializeStreams(FileAccessType.ReadWrite, false);
+            if (_type == CommandRecordType.File) InitializeStreams(FileAccessType.ReadWrite, false);
             _fullStream.Seek(_fullStream.Length, SeekOrigin.Begin);
             if (_shortStream != null) _shortStream.Seek(_shortStream.Length, SeekOrigin.Begin);
         }

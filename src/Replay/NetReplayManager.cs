@@ -275,9 +275,8 @@ namespace BelviFen.Replay {
 
                     recorder.EndRecord(checksum);
 
-                    // GetBuffer returns the whole internal buffer, which can be longer than the
-                    // data written.
-                    data = ms.GetBuffer();
+                    // ToArray returns only the bytes written, not the rest of the internal buffer.
+                    data = ms.ToArray();
                 }
             }
 
