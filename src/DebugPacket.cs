@@ -237,13 +237,14 @@ namespace BelviFen
 
             // Choose how many packets to Drop concurrently. 
             // Go through RNG once and we'll drop packets until we exhaust the count
-            if (UnityEngine.Random.value < dropPercentage && settings.maxNumOfConcurrentDrops > 1)
+            bool shouldDrop = UnityEngine.Random.value < dropPercentage;
+            if (shouldDrop && settings.maxNumOfConcurrentDrops > 1)
             {
                 // The int Range excludes its max, so a burst queues 0 to max-1 extra drops.
                 queuedDrops = UnityEngine.Random.Range(0, settings.maxNumOfConcurrentDrops);
             }
 
-            return UnityEngine.Random.value < dropPercentage;
+            return shouldDrop;
         }
 
         /// <summary>

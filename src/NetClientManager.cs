@@ -212,6 +212,7 @@ namespace BelviFen {
     }
 
     private void Initialize(IClientHandler handler) {
+      _processingDisconnect = false;
       _clientQueue = new ClientCmdQueue(_settings);
 
       _simulation = new NetworkSimulationManager(_settings);
@@ -294,6 +295,11 @@ namespace BelviFen {
             _connection.Update(0);
           }
 
+          // As above, a disconnect handled by the pump nulls _connection.
+          if (_connection == null) {
+            return;
+          }
+
           _networkFrame++;
           timeAccumulated -= _fixedDeltaTime;
 
@@ -367,8 +373,8 @@ namespace BelviFen {
             _infoManager.IncrementId();
             var unreliableHeaderSize = _connection.GetPacketHeaderSize(NetQosType.Unreliable);
 
-            // Frame advantage is narrowed to sbyte, so it goes on the wire within -128..127.
-            _serializer.SerializeQualityReportPacket(_infoManager.id, (sbyte)_infoManager.localFrameAdvantage, networkFrame, timeAccumulated, _packetBuffer, ref unreliableHeaderSize);
+            // Frame advantage is clamped to sbyte, so it goes on the wire within -128..127.
+            _serializer.SerializeQualityReportPacket(_infoManager.id, (sbyte)Mathf.Clamp(_infoManager.localFrameAdvantage, sbyte.MinValue, sbyte.MaxValue), networkFrame, timeAccumulated, _packetBuffer, ref unreliableHeaderSize);
             _connection.ClientSendPacket(_packetBuffer, unreliableHeaderSize, NetQosType.Unreliable);
           }
         }
@@ -384,15 +390,15 @@ namespace BelviFen {
         Debug.LogError("[NetClientManager] Update: NetworkBufferFullException thrown while serializing to a packet.\n\texception: " + e.Message + "\n\tstack trace: " + e.StackTrace + "\n");
       }
       catch (Exception e) {
-        // If disconnecting itself throws, both exceptions are logged and the disconnect exception
-        // is rethrown. Otherwise the original exception is rethrown after disconnecting.
+        // If disconnecting itself throws, both exceptions are logged and the original exception is
+        // rethrown, as it is after disconnecting.
         try {
           _connection.Disconnect(DisconnectReason.NetworkException);
         }
         catch (Exception e2) {
           Debug.LogException(e);
           NetLog.LogError($"Exception while disconnecting due to another exception!\n{e2}");
-          throw;
+          System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw();
         }
 
         throw;

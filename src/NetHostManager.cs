@@ -353,7 +353,7 @@ namespace BelviFen
                             // echoes the current id, so stale replies are ignored.
                             simulatingClient.infoManager.IncrementId();
                             int headerSize = _connection.GetPacketHeaderSize(NetQosType.Unreliable);
-                            _serializer.SerializeQualityReportPacket(simulatingClient.infoManager.id, (SByte)simulatingClient.infoManager.localFrameAdvantage, networkFrame, timeAccumulated, _packetBuffer, ref headerSize);
+                            _serializer.SerializeQualityReportPacket(simulatingClient.infoManager.id, (SByte)Mathf.Clamp(simulatingClient.infoManager.localFrameAdvantage, SByte.MinValue, SByte.MaxValue), networkFrame, timeAccumulated, _packetBuffer, ref headerSize);
                             _connection.HostSendPacketToClient(simulatingClient.client, _packetBuffer, headerSize, NetQosType.Unreliable);
                         }
                     }
@@ -385,7 +385,7 @@ namespace BelviFen
                 catch (System.Exception ex2) {
                     UnityEngine.Debug.LogException(ex);
                     NetLog.LogError($"Exception while disconnecting due to another exception!\n{ex2}");
-                    throw;
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex).Throw();
                 }
                 throw;
             }
@@ -1011,7 +1011,7 @@ namespace BelviFen
         /// </summary>
         private void ResizeInputBufferIfAppropriate()
         {
-            float secAvgExcessPref = _bufferResizeAvgExcessFrames * _settings.framesPerSecond;
+            float secAvgExcessPref = _bufferResizeAvgExcessFrames / _settings.framesPerSecond;
             if (_settings.inputBufferResize && inputBufferNextResize == 0) {
                 
                 if (secAvgExcessPref >= _settings.inputBufferResizeDownLatencyThreshold || secAvgExcessPref <= -_settings.inputBufferResizeUpLatencyThreshold) {

@@ -176,7 +176,8 @@ namespace BelviFen
 
         public void Disconnect(DisconnectReason reason)
         {
-            // Blocks the calling thread until the async disconnect finishes.
+            // Blocks the calling thread until the async disconnect finishes. DisconnectAsync does
+            // not resume on the caller's context, so this does not deadlock on the main thread.
             DisconnectAsync(reason).Wait();
         }
 
@@ -186,7 +187,7 @@ namespace BelviFen
             {
                 Debug.Log("[NetworkConnectionManager] DisconnectAsync: Disconnecting as the host.\n" +
                           $"\treason = {reason}\n");
-                await _connection.DisconnectAsync();
+                await _connection.DisconnectAsync().ConfigureAwait(false);
 
                 // If client timed out or connection denied, REnet won't give us callback
                 // that client has disconnected but we should still disconnect
@@ -203,7 +204,7 @@ namespace BelviFen
                 _disconnectReason = reason;
                 Debug.Log("[NetworkConnectionManager] DisconnectAsync: Disconnecting as a client.\n" +
                           $"\treason = {reason}\n");
-                await _connection.DisconnectAsync();
+                await _connection.DisconnectAsync().ConfigureAwait(false);
             }
 
             // All connection state is cleared after the await, so IsConnected is false from here

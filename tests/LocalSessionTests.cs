@@ -52,12 +52,12 @@ namespace BelviFen.Tests
             Assert.True(_host.HostAsync(new DummyHostSettings { HostID = _hostId, NumClients = numClients }, _hostGame).Result);
         }
 
-        (Game, Task<bool>) Join(NetworkSettings settings, string hostId = null, Game game = null)
+        (Game, Task<bool>) Join(NetworkSettings settings, string hostId = null, Game game = null, DummyConnectionRequest request = null)
         {
             var client = new NetClientManager(settings);
             game = (game ?? new Game { predictCommands = settings.enablePrediction }).Attach(client);
             _clients.Add(client);
-            return (game, Program.Join(client, game, new DummyConnectionRequest { HostID = hostId ?? _hostId }));
+            return (game, Program.Join(client, game, request ?? new DummyConnectionRequest { HostID = hostId ?? _hostId }));
         }
 
         void Frames(int count)
@@ -120,10 +120,12 @@ namespace BelviFen.Tests
 
         class SkewedGame : Game, INetworkHandler
         {
+            public bool skew = true;
+
             FullChecksumData INetworkHandler.CalculateWorldChecksum()
             {
                 var data = CalculateWorldChecksum();
-                data.worldChecksum ^= 1;
+                data.worldChecksum ^= skew ? 1u : 0u;
                 return data;
             }
         }
@@ -141,6 +143,102 @@ namespace BelviFen.Tests
             Assert.Equal(DisconnectReason.ChecksumMismatch, game.disconnectReason);
             Assert.Empty(_host.clients);
             Assert.Equal(2, Directory.GetFiles(traces).Length - before);
+        }
+
+        [Fact]
+        public void ClientDisconnectedForMismatchRejoinsWithTheSameManager()
+        {
+            Host(1, Settings());
+            var (game, joined) = Join(Settings(), game: new SkewedGame());
+            Frames(60);
+            Assert.Equal(DisconnectReason.ChecksumMismatch, game.disconnectReason);
+
+            ((SkewedGame)game).skew = false;
+            var rejoined = Program.Join(_clients[0], game, new DummyConnectionRequest { HostID = _hostId });
+            Frames(30);
+            _hostGame.Type(6);
+            Frames(30);
+
+            Assert.True(rejoined.IsCompleted && rejoined.Result);
+            Assert.Equal(6, game.totals[ClientConnection.HOST_ID]);
+            Assert.Equal(Checksum(_hostGame), Checksum(game));
+        }
+
+        class QuittingHostGame : Game, INetworkHandler
+        {
+            public Action quit;
+
+            void INetworkHandler.UpdateSimulation()
+            {
+                UpdateSimulation();
+                quit?.Invoke();
+                quit = null;
+            }
+        }
+
+        [Fact]
+        public void HostLeavingBetweenCatchUpFramesDisconnectsClient()
+        {
+            Host(1, Settings());
+            var (game, joined) = Join(Settings(), game: new QuittingHostGame());
+            Frames(10);
+            Assert.True(joined.Result);
+
+            ((QuittingHostGame)game).quit = () => _host.Disconnect();
+            _clients[0].Update(3 * DT);
+
+            Assert.Equal(DisconnectReason.HostDisconnected, game.disconnectReason);
+        }
+
+        /// <summary>
+        /// A transport whose disconnect finishes on another thread, as real network I/O does.
+        /// </summary>
+        class SlowDisconnectConnection : Connectors.DummyClientConnection, IClientConnection
+        {
+            Task INetworkConnection.DisconnectAsync()
+            {
+                DisconnectAsync();
+                return Task.Delay(100);
+            }
+        }
+
+        class SlowDisconnectRequest : DummyConnectionRequest, IConnectionRequest
+        {
+            IClientConnection IConnectionRequest.CreateClientConnection() => new SlowDisconnectConnection();
+        }
+
+        [Fact]
+        public void ClientTimingOutOnTheMainThreadDisconnects()
+        {
+            Host(1, Settings());
+            var (game, joined) = Join(Settings(), request: new SlowDisconnectRequest { HostID = _hostId });
+            Frames(10);
+            Assert.True(joined.Result);
+
+            var update = Task.Run(() => {
+                SynchronizationContext.SetSynchronizationContext(_context);
+                _clients[0].Update(Settings().durationUntilTimeout);
+            });
+
+            Assert.True(update.Wait(5000));
+            Assert.Equal(DisconnectReason.Timeout, game.disconnectReason);
+        }
+
+        [Fact]
+        public void InputBufferKeepsItsSizeBelowTheLatencyThreshold()
+        {
+            var settings = Settings();
+            settings.inputBufferResize = true;
+            settings.startInputBuffer = 6;
+            settings.inputBufferResizeInterval = 0.1f;
+            settings.inputBufferResizeLatencySmoothingFactor = 1f;
+            // Seconds: the host alone has its whole buffer (6 frames, 0.1 s) spare.
+            settings.inputBufferResizeDownLatencyThreshold = 0.2f;
+            settings.inputBufferResizeUpLatencyThreshold = 0.2f;
+            Host(1, settings);
+            Frames(60);
+
+            Assert.Equal(settings.startInputBuffer, _host.inputBufferSize);
         }
 
         [Fact]

@@ -44,6 +44,17 @@ namespace BelviFen.Tests
         }
 
         [Fact]
+        public void BufferedPacketKeepsItsClient()
+        {
+            var debug = new DebugPacket();
+            debug.SetDebugSettings(new PacketDebugSettings { minBufferCount = 1 });
+            Assert.True(debug.HostOnClientPacketReceived(A, Packet, Packet.Length, false));
+
+            debug.Update(0f);
+            Assert.Equal(A, debug.GetNext().client);
+        }
+
+        [Fact]
         public void ClearDebugSettingsLetsPacketsThroughAgain()
         {
             var debug = new DebugPacket();
