@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using BelviFen.Steam;
+using BelviFen.Steam.Connection;
 using Example;
 using Steamworks;
 using Xunit;
@@ -188,6 +189,26 @@ namespace BelviFen.Tests
                 SteamMatchmaking.OnLobbyMemberJoined -= onJoined;
                 other.Leave();
             }
+        }
+
+        [Fact]
+        public void DisconnectWhileJoiningLeavesTheLobby()
+        {
+            var host = StartExample("host", "--transport", "steam");
+            FramesUntil(() => host.Line("hosting") != null || host.process.HasExited, "the host to start");
+            var data = new SteamHostConnectionData();
+            data.Deserialize(Convert.FromHexString(host.Line("lobby ").Substring("lobby ".Length)));
+            SteamClient.Init(STEAM_APP_ID);
+            var client = new SteamP2PClient();
+
+            // The lobby owner is held still, so the join waits for its reply while the caller gives up.
+            Process.Start("kill", new[] { "-STOP", host.process.Id.ToString() }).WaitForExit();
+            var connecting = client.Connect(data.lobby, ulong.Parse(host.Line("steam id ").Substring("steam id ".Length)));
+            client.Disconnect();
+            Process.Start("kill", new[] { "-CONT", host.process.Id.ToString() }).WaitForExit();
+            FramesUntil(() => connecting.IsCompleted, "the lobby join to finish");
+
+            Assert.Empty(data.lobby.Members);
         }
     }
 }

@@ -27,8 +27,8 @@ namespace BelviFen.Steam.Connection
 
         /// <summary>
         /// Session-request and member-leave handlers are subscribed only after the lobby join
-        /// succeeds. A failed join goes through Disconnect, which unsubscribes them, so the two
-        /// stay balanced.
+        /// succeeds with no Disconnect meanwhile. A failed join goes through Disconnect, which
+        /// unsubscribes them, so the two stay balanced.
         /// </summary>
         public async Task Connect(Lobby lobby, SteamId host)
         {
@@ -45,6 +45,13 @@ namespace BelviFen.Steam.Connection
             {
                 Debug.LogError(string.Format("Failed to join lobby, result: {0}", result));
                 Disconnect(DisconnectReason.CouldntConnect);
+                return;
+            }
+
+            // Disconnect was called while the join was pending, so the lobby just joined is left.
+            if (State != SteamConnectionState.Connecting)
+            {
+                Lobby.Leave();
                 return;
             }
 
