@@ -14,6 +14,7 @@ namespace BelviFen.NetcodeIO
         private int _totalReliableChunks = 0;
         private bool _isReceivingLargeBuffer = false;
         private uint _curLargeMsgId = uint.MaxValue;
+        private int _largeMsgSize = 0;
 
         public byte[] largeMsgBuffer => _curReliableBuffer;
 
@@ -50,7 +51,10 @@ namespace BelviFen.NetcodeIO
                     _curLargeMsgId = msgId;
                     _nextReliableChunk = 0;
                     
-                    _curReliableBuffer = new byte[msgSize];
+                    // The buffer holds only what has arrived and grows with later chunks up to the
+                    // size in the header, so the header alone allocates no more than its own chunk.
+                    _largeMsgSize = msgSize;
+                    _curReliableBuffer = new byte[datagramSize];
 
                     PopulateDataBuffer(_curReliableBuffer, datagram, datagramSize, _nextReliableChunk);
                     _nextReliableChunk++;
@@ -68,12 +72,18 @@ namespace BelviFen.NetcodeIO
             }
 
             if (_curReliableBuffer == null ||
-                !ChunkFits(_curReliableBuffer.Length, datagram, datagramSize, _nextReliableChunk))
+                !ChunkFits(_largeMsgSize, datagram, datagramSize, _nextReliableChunk))
             {
                 UnityEngine.Debug.LogError("Received a large data chunk that exceeds the message size!");
                 _isReceivingLargeBuffer = false;
                 Clear();
                 return ReliableReceiveResult.ClientProtocolError;
+            }
+
+            int chunkEnd = _nextReliableChunk * 16000 + datagramSize;
+            if (chunkEnd > _curReliableBuffer.Length)
+            {
+                System.Array.Resize(ref _curReliableBuffer, (int)System.Math.Min(_largeMsgSize, System.Math.Max(chunkEnd, 2L * _curReliableBuffer.Length)));
             }
 
             PopulateDataBuffer(_curReliableBuffer, datagram, datagramSize, _nextReliableChunk);
