@@ -208,8 +208,8 @@ namespace BelviFen.Steam.Connection
             }
 
             // A datagram body is a length-prefixed block that is copied out so the handler gets
-            // only the game payload.
-            if (payloadType == SteamConnectionPayloadType.Datagram)
+            // only the game payload. Datagrams from clients still pending the handshake are dropped.
+            if (payloadType == SteamConnectionPayloadType.Datagram && sender.IsConnected)
             {
                 using (var headerless = NetObjectPool<SteamMessageBuffer>.Get())
                 {
