@@ -124,7 +124,7 @@ namespace BelviFen.NetcodeIO
     public async Task DisconnectAsync()
     {
       UnityEngine.Debug.Log($"[NetcodeIOClientConnector] DisconnectAsync: Disconnecting client.");
-      this._client.Disconnect();
+      this._client?.Disconnect();
       // Runs Update once so the disconnect state change is processed and reported right away.
       this.Update(0);
 

@@ -65,11 +65,11 @@ namespace BelviFen.NetcodeIO
                 settings.PrivateKey);
 
             _server.LogLevel = (NetcodeLogLevel)_logLevel;
-            _server.Start();
 
             _server.OnClientConnected += OnClientConnected;
             _server.OnClientDisconnected += OnClientDisconnected;
             _server.OnClientMessageReceived += OnClientMessage;
+            _server.Start();
 
             networkState = NetworkState.Host;
 
