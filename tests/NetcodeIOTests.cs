@@ -102,6 +102,23 @@ namespace BelviFen.Tests
         }
 
         [Fact]
+        public void ClientSendsLargeDataToHost()
+        {
+            Host();
+            var joined = Join();
+            RunUntil(() => joined.IsCompleted, 10);
+            Assert.True(joined.Result);
+
+            byte[] received = null;
+            ((IHostConnection)host.connection).RegisterOnReceivedLargeData((c, id, data, size) => received = data.Take(size).ToArray());
+            var sent = Enumerable.Range(0, 40000).Select(i => (byte)i).ToArray();
+            ((IClientConnection)client.connection).SendLargeData(7, sent, sent.Length);
+            RunUntil(() => received != null, 10);
+
+            Assert.Equal(sent, received);
+        }
+
+        [Fact]
         public void TokenMadeWithAnotherKeyIsRefused()
         {
             byte[] key = Enumerable.Repeat((byte)1, 32).ToArray(), otherKey = Enumerable.Repeat((byte)2, 32).ToArray();

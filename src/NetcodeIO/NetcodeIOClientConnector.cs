@@ -166,10 +166,10 @@ namespace BelviFen.NetcodeIO
     {
       if (this._client.State == global::NetcodeIO.NET.ClientState.Connected)
       {
-        // Large data is split into chunks that all go through one reused pooled buffer, each sent
-        // reliable-ordered.
+        // Large data is split into chunks that all go through one reused chunk-sized buffer, each
+        // sent reliable-ordered; the buffer then goes to the packet pool.
         this._reliableMsgBuilder.BeginLargeMsg(data, dataSize, 0, id, out int numChunks);
-        byte[] msg = PacketPool.Get();
+        byte[] msg = new byte[16000];
 
         for (int i = 0; i < numChunks; ++i)
         {

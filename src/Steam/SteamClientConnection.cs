@@ -124,9 +124,9 @@ namespace BelviFen.Steam
                 // Split data into chunks and send them one by one
                 _reliableMsgBuilder.BeginLargeMsg(data,dataSize,0, id, out int chunksCount);
                 
-                // One pooled buffer is reused for every chunk, so each send must finish with the
-                // packet before the next chunk overwrites it.
-                byte[] packet = PacketPool.Get();
+                // One chunk-sized buffer is reused for every chunk, so each send must finish with
+                // the packet before the next chunk overwrites it; it then goes to the packet pool.
+                byte[] packet = new byte[16000];
                 
                 for (int i = 0; i < chunksCount; i++)
                 {
