@@ -69,7 +69,9 @@ namespace BelviFen
 			_simulationState = SimulationState.LoadingWorld;
 			_commandFrame = startingCommandFrame;
 			_simulationFrame = loadedWorldFrame;
-			_loadedWorldFrame = loadedWorldFrame;
+			// Frames below 0 have no commands, so the pre-start list always begins at frame 0 or
+			// later.
+			_loadedWorldFrame = Mathf.Max(loadedWorldFrame, -1);
 
 			if (loadedWorldFrame >= 0)
 			{
@@ -102,8 +104,9 @@ namespace BelviFen
 
 		public bool CatchUpFrame()
 		{
-			// Negative frames have no commands; they only count up toward 0.
-			if (_simulationFrame < 0)
+			// Frames below 0 have no commands; the simulation only counts up to -1, and the step
+			// from -1 applies frame 0.
+			if (_simulationFrame < -1)
 			{
 				_simulationFrame++;
 				_exposedFrame = _simulationFrame;

@@ -118,6 +118,25 @@ namespace BelviFen.Tests
             Assert.Equal(Checksum(_hostGame), Checksum(game));
         }
 
+        [Theory]
+        [InlineData(3)]
+        [InlineData(4)]
+        public void JoinerLoadedBeforeFrameZeroAppliesFrameZeroCommands(int hostFrames)
+        {
+            // After 3 or 4 host updates the world is sent at frame -2 or -1, with frame 0 ahead.
+            Host(1, Settings());
+            _hostGame.Type(5);
+            Frames(hostFrames);
+
+            var (game, joined) = Join(Settings());
+            Frames(40);
+
+            Assert.True(joined.IsCompleted && joined.Result);
+            Assert.Equal(5, game.totals[ClientConnection.HOST_ID]);
+            Assert.Equal(_hostGame.frame, game.frame);
+            Assert.Null(game.disconnectReason);
+        }
+
         class SkewedGame : Game, INetworkHandler
         {
             FullChecksumData INetworkHandler.CalculateWorldChecksum()
