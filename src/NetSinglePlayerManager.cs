@@ -151,13 +151,11 @@ namespace BelviFen
                     
                     timeAccumulated -= _fixedDeltaTime;
 
-                    // The counter goes up twice for each simulated step, so the effective cap is
-                    // about half of dropFrameAfterCount. Example: with 4, the counter is 1 and
-                    // then 3 for the two simulated steps, and the third step (counter 5) is
+                    // The counter goes up once for each step, so at most dropFrameAfterCount
+                    // steps are simulated. Example: with 4, the fifth step (counter 5) is
                     // dropped.
                     if (maxFramesPerUpdate <= _settings.dropFrameAfterCount)
                     {
-                        maxFramesPerUpdate++;
                         // We are simulating a frame
 
                         _simulationFrame++;

@@ -76,6 +76,15 @@ namespace BelviFen.Tests
         }
 
         [Fact]
+        public void LongUpdateSimulatesDropFrameAfterCountFrames()
+        {
+            var (manager, game) = Start(NetworkSettings.defaultSettings);
+            // Ten steps' worth of time in one update; the default dropFrameAfterCount is 4.
+            manager.Update(10 * DT);
+            Assert.Equal(3, manager.simulationFrame);
+        }
+
+        [Fact]
         public void MemoryRecordReplaysWithMatchingChecksums()
         {
             var (manager, game) = Start(Recording(CommandRecordType.Memory));
