@@ -26,10 +26,16 @@ namespace BelviFen
 			var cmd = new FrameCommandData();
 			cmd.state = FrameStatus.FastForwarded;
 			// Fills every frame from lastIndex up to toFrame with empty command lists marked
-			// FastForwarded, so the state checks treat them as not NotReady.
+			// FastForwarded, so the state checks treat them as not NotReady. As in BeginFrame, the
+			// lists of entries pushed out of the ring go back to the pool.
 			for (var x = _cmdQueue.lastIndex; x < toFrame; x++)
 			{
-				_cmdQueue.Add(cmd);
+				cmd.commands = NetObjectPool<CmdList>.Get();
+				var dropped = _cmdQueue.Add(cmd);
+				if (dropped.commands != null)
+				{
+					NetObjectPool<CmdList>.Release(dropped.commands);
+				}
 			}
 		}
 

@@ -76,6 +76,22 @@ namespace BelviFen.Tests
             Assert.Equal(typeof(ManualMessage), type.type);
         }
 
+        [Fact]
+        public void FastForwardedFramesHoldEmptyCommandLists()
+        {
+            var queue = new SingleCmdQueue(4);
+            queue.FastForward(2);
+            var cmds = new CmdList();
+            queue.PopulateCommands(cmds, 1);
+            Assert.Equal(0, cmds.count);
+
+            // A command held while the last frame is fast-forwarded is added on SetReady.
+            queue.QueueCommand(new Example.AddCommand { amount = 3 });
+            queue.SetReady();
+            queue.PopulateCommands(cmds, 2);
+            Assert.Equal(1, cmds.count);
+        }
+
         [Theory]
         [InlineData(NetSerializationMode.Bit)]
         [InlineData(NetSerializationMode.Byte)]
