@@ -119,8 +119,8 @@ namespace BelviFen
             
             _clientCmds[index].SetCommands(cmds);
             
-            // The combined state only ever moves to Ready here; ReleasedToPool sets it back to
-            // NotReady.
+            // The combined state moves to Ready here and in RemoveClient; AddClient and
+            // ReleasedToPool set it back to NotReady.
             if (AreAllClientsReady()) _overallState = FrameStatus.Ready; // We usually won't get 0 client counts as the host can always send up commands
         }
 
@@ -150,6 +150,8 @@ namespace BelviFen
             ClientCmds cmd = NetObjectPool<ClientCmds>.Get();
             cmd.SetClient(client);
             _clientCmds.Add(cmd);
+            // The new client has no commands yet, so the frame is not ready.
+            _overallState = FrameStatus.NotReady;
 
             // The index is only valid until a removal, because RemoveClient swaps the last entry
             // into the gap.

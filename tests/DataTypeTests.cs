@@ -92,6 +92,17 @@ namespace BelviFen.Tests
             Assert.Equal(1, cmds.count);
         }
 
+        [Fact]
+        public void FrameWithAddedClientIsNotReadyUntilItsCommands()
+        {
+            var frame = new ClientsCmdQueue();
+            frame.SetCommands(frame.AddClient(new ClientConnection(2, null)), new CmdList());
+            Assert.Equal(FrameStatus.Ready, frame.GetQueueState());
+
+            frame.AddClient(new ClientConnection(3, null));
+            Assert.Equal(FrameStatus.NotReady, frame.GetQueueState());
+        }
+
         [Theory]
         [InlineData(NetSerializationMode.Bit)]
         [InlineData(NetSerializationMode.Byte)]
