@@ -15,10 +15,9 @@ namespace BelviFen
 
         private TimeSpan _ping;
         /// <summary>
-        /// Milliseconds is only the millisecond part of the TimeSpan, from 0 to 999. A ping of 1.2
-        /// s reads as 200.
+        /// The whole ping in milliseconds. A ping of 1.2 s reads as 1200.
         /// </summary>
-        public int rtt => _ping.Milliseconds;
+        public int rtt => (int)_ping.TotalMilliseconds;
         public float halfRTT => rtt / 2f;
 
         private int _remoteFrameAdvantage;

@@ -69,7 +69,7 @@ namespace BelviFen
                 result = false;
                 return;
             }
-            if (type.IsAssignableFrom(typeof(INetSerializable)) && type.IsInterface)
+            if (typeof(INetSerializable).IsAssignableFrom(type))
             {
                 NetLog.LogError("Verifying " + originalType.Name + " FAILED - " + type.Name + " implements INetSerializable!");
                 result = false;
