@@ -78,7 +78,7 @@ namespace BelviFen.Tests
         [Fact]
         public void LongUpdateSimulatesDropFrameAfterCountFrames()
         {
-            var (manager, game) = Start(NetworkSettings.defaultSettings);
+            var (manager, _) = Start(NetworkSettings.defaultSettings);
             // Ten steps' worth of time in one update; the default dropFrameAfterCount is 4.
             manager.Update(10 * DT);
             Assert.Equal(3, manager.simulationFrame);
