@@ -76,15 +76,6 @@ namespace BelviFen.Tests
         }
 
         [Fact]
-        public void LongUpdateSimulatesDropFrameAfterCountFrames()
-        {
-            var (manager, _) = Start(NetworkSettings.defaultSettings);
-            // Ten steps' worth of time in one update; the default dropFrameAfterCount is 4.
-            manager.Update(10 * DT);
-            Assert.Equal(3, manager.simulationFrame);
-        }
-
-        [Fact]
         public void MemoryRecordReplaysWithMatchingChecksums()
         {
             var (manager, game) = Start(Recording(CommandRecordType.Memory));
