@@ -167,7 +167,7 @@ namespace BelviFen.NetcodeIO
       if (this._client.State == global::NetcodeIO.NET.ClientState.Connected)
       {
         // Large data is split into chunks that all go through one reused chunk-sized buffer, each
-        // sent reliable-ordered; the buffer then goes to the packet pool.
+        // sent reliable-ordered.
         this._reliableMsgBuilder.BeginLargeMsg(data, dataSize, 0, id, out int numChunks);
         byte[] msg = new byte[16000];
 
@@ -176,8 +176,6 @@ namespace BelviFen.NetcodeIO
           int msgSize = this._reliableMsgBuilder.PopulateLargeChunk(data, dataSize, msg, i);
           this._reliable.SendMessage(msg, msgSize, ReliableNetcode.QosType.Reliable);
         }
-
-        PacketPool.Release(msg);
       }
       else
       {

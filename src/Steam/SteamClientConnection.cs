@@ -125,7 +125,7 @@ namespace BelviFen.Steam
                 _reliableMsgBuilder.BeginLargeMsg(data,dataSize,0, id, out int chunksCount);
                 
                 // One chunk-sized buffer is reused for every chunk, so each send must finish with
-                // the packet before the next chunk overwrites it; it then goes to the packet pool.
+                // the packet before the next chunk overwrites it.
                 byte[] packet = new byte[16000];
                 
                 for (int i = 0; i < chunksCount; i++)
@@ -134,8 +134,6 @@ namespace BelviFen.Steam
         
                     _client.SendPayload( packet, packetSize, Steamworks.P2PSend.Reliable );
                 }
-                
-                PacketPool.Release(packet);
             }
             else
             {
