@@ -45,7 +45,7 @@ namespace BelviFen {
     private CommandReplayRecorder _cmdRecorder;
 
     private CommandsSpan _deserializedCmds = new CommandsSpan();
-    private byte[] _packetBuffer = new byte[1024];
+    private byte[] _packetBuffer = new byte[NetGlobal.PACKET_SIZE];
 
     private List<FullChecksumData> _allChecksumData;
     private Queue<FullChecksumData> _checksumDataPool;
@@ -283,7 +283,7 @@ namespace BelviFen {
           simTimeAccumulated = timeAccumulated;
         }
 
-        int numFrames = 0;
+        int simulatedFrames = 0;
         bool shouldCheckPrediction = false;
 
         while (timeAccumulated >= _fixedDeltaTime) {
@@ -291,7 +291,7 @@ namespace BelviFen {
           // After the first simulated frame in this Update, the connection is pumped again with
           // zero time. That way packets arriving between catch-up frames are processed before the
           // next frame runs.
-          if (numFrames > 0) {
+          if (simulatedFrames > 0) {
             _connection.Update(0);
           }
 
@@ -309,7 +309,7 @@ namespace BelviFen {
           }
 
           // Rollback happens at most once per Update, however many fixed steps run. The matching
-          // store and re-predict happen after the loop, at line 341.
+          // store and re-predict happen after the loop.
           if (!shouldCheckPrediction) {
             if (_settings.enablePrediction && _simulation.state == SimulationState.Running && !isSimulationPaused) {
               // Only check prediction once per frame
@@ -323,16 +323,16 @@ namespace BelviFen {
           if (_waitFramesRemaining > 0) {
             _waitFramesRemaining--;
           }
-          else if (numFrames < _settings.dropFrameAfterCount && _simulation.state != SimulationState.NotRunning) {
+          else if (simulatedFrames < _settings.dropFrameAfterCount && _simulation.state != SimulationState.NotRunning) {
             // Only simulate a certain number of frames! There's no need to try to catch up if we can't keep up.
             SimulateFrame();
-            numFrames++;
+            simulatedFrames++;
           }
 
           _infoManager.SetLocalFrameNumber(_simulation.commandFrame);
           _infoManager.UpdateData();
 
-          // A new wait is only requested after the debounce window set at line 306. For example,
+          // A new wait is only requested after the debounce window set below. For example,
           // if a wait starts at network frame 100 with nextWaitDebounceFrames 30, the next one can
           // start at frame 130 at the earliest.
           if (_waitFramesRemaining == 0) {
@@ -652,18 +652,15 @@ namespace BelviFen {
 
     private void OnHostLargeDataReceived(uint largeDataId, byte[] data, int dataSize) {
       // Only this large data id is treated as the world. Any other id is logged and ignored.
-      if (largeDataId == uint.MaxValue - 1) {
+      if (largeDataId == NetGlobal.WORLD_LARGE_ID) {
         var headerSize = _connection.GetPacketHeaderSize(NetQosType.Reliable);
         // The first bytes of the payload are the reliable packet header, so the gzip data starts
         // after them.
         using (var stream = new MemoryStream(data, headerSize, dataSize - headerSize)) {
           using (var resourceStream = new MemoryStream()) {
-            var w = new System.Diagnostics.Stopwatch();
-            w.Start();
             using (var gzip = new System.IO.Compression.GZipStream(stream, System.IO.Compression.CompressionMode.Decompress, true)) {
               gzip.CopyTo(resourceStream);
             }
-            w.Stop();
             // Setting this field is what ends the wait loop in DownloadWorldAsync.
             _downloadedWorld = resourceStream.ToArray();
           }
@@ -924,8 +921,7 @@ namespace BelviFen {
           if (_simulation.simulationFrame > _checksums.lastIndex) {
             var worldChecksum = _handler.CalculateWorldChecksum();
             var fullChecksum = PopulateChecksumData(worldChecksum);
-            var checksum = fullChecksum.worldChecksum;
-            _checksums.Add(checksum);
+            _checksums.Add(fullChecksum.worldChecksum);
             AddChecksumData(fullChecksum);
           }
         }

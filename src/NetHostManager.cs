@@ -47,7 +47,7 @@ namespace BelviFen
         public  int        simulationFrame  { get { return _simulation.simulationFrame; } }
         public  int        commandFrame     { get { return _simulation.commandFrame; } }
         
-        public  ulong      predictingClientId { get { return 1ul; } }
+        public  ulong      predictingClientId { get { return ClientConnection.HOST_ID; } }
         public  bool       isSimulationPaused { get { return _simulation.isPaused; } }
         public  PauseType  simulationPauseType { get { return _simulation.GetPauseType(); } }
         public float timeAccumulated { get; private set; } 
@@ -70,7 +70,7 @@ namespace BelviFen
         internal  CommandReplayRecorder       recorder     { get { return _cmdRecorder; } }
 
         // Buffers
-        private byte[]                 _packetBuffer      = new byte[1024];
+        private byte[]                 _packetBuffer      = new byte[NetGlobal.PACKET_SIZE];
         private CommandsSpan           _deserializedCmds  = new CommandsSpan();
         private List<ClientConnection> _frameClients      = new List<ClientConnection>(); // Clients that are in this frame currently, used to build each frame of commands
         private NetTracer.LocalTracer  _tracer            = new NetTracer.LocalTracer("NetHostManager");
@@ -221,8 +221,8 @@ namespace BelviFen
                 // Controls the speed of the buffersize
                 ResizeInputBufferIfAppropriate();
 
-                int droppedFrames = 0;
-                bool recieveEventsRan = false; // We want to run the recieve events at the end of the first frame of updating the simulation
+                int simulatedFrames = 0;
+                bool rollbackRan = false;
 
                     
                 // Fixed-step loop: each step of _fixedDeltaTime advances one network frame;
@@ -232,7 +232,7 @@ namespace BelviFen
                     // After the first step of a catch-up burst, pump the connection again with
                     // zero time so packets that came in meanwhile are handled before the next
                     // frame.
-                    if (droppedFrames > 0) {
+                    if (simulatedFrames > 0) {
                         _connection.Update(0f);
                     }
 
@@ -253,9 +253,9 @@ namespace BelviFen
                     // Rollback of the prediction runs at most once per Update, on the first step
                     // where the simulation is running and not paused, so confirmed frames are
                     // replayed before any new frame is simulated.
-                    if (!recieveEventsRan && _settings.enablePrediction && _simulation.state == SimulationState.Running && !isSimulationPaused) {
+                    if (!rollbackRan && _settings.enablePrediction && _simulation.state == SimulationState.Running && !isSimulationPaused) {
                         _simulation.RollbackPrediction();
-                        recieveEventsRan = true;
+                        rollbackRan = true;
                     }
 
                     // While a wait is pending, the simulation step is skipped for this network
@@ -263,9 +263,9 @@ namespace BelviFen
                     if (_waitFramesRemaining > 0) {
                         _waitFramesRemaining--;
                     }
-                    else if (droppedFrames < _settings.dropFrameAfterCount) {
+                    else if (simulatedFrames < _settings.dropFrameAfterCount) {
                         SimulateFrame();
-                        ++droppedFrames;
+                        ++simulatedFrames;
                     }
             
                     int clientCount = _simulatingClients.Count;
@@ -365,7 +365,7 @@ namespace BelviFen
                 // After the catch-up loop, the state is stored as the new confirmed base and
                 // prediction runs ahead from the current network frame. This only happens if the
                 // rollback ran in this Update.
-                if (_settings.enablePrediction && _simulation.state == SimulationState.Running && recieveEventsRan) {
+                if (_settings.enablePrediction && _simulation.state == SimulationState.Running && rollbackRan) {
                     _handler.StorePredictableState();
                     _prediction.UpdateConfirmedFrame(_simulation.simulationFrame);
                     _simulation.UpdatePrediction(_networkFrame);
@@ -415,13 +415,10 @@ namespace BelviFen
             byte[] zippedBytes;
             using (var memoryStream = new MemoryStream())
             {
-                var watch = new Stopwatch();
-                watch.Start();
                 // The gzip stream is left open on the memory stream and disposed first, so all
                 // compressed bytes are flushed before the stream is read back.
                 using (var gzStream = new GZipStream(memoryStream, System.IO.Compression.CompressionLevel.Fastest, true))
                     gzStream.Write(world, 0, worldSize);
-                watch.Stop();
                 memoryStream.Seek(0, SeekOrigin.Begin);             
                 // Leaves headerSize free bytes at the front of the buffer so the connection can
                 // write its packet header there before the compressed data.
@@ -449,7 +446,7 @@ namespace BelviFen
             // The start message is sent before the world data, both over reliable channels.
             SendMsg(client, msg);
             
-            _connection.HostSendLargeDataToClient(client, 4294967294u, zippedBytes, zippedBytes.Length);
+            _connection.HostSendLargeDataToClient(client, NetGlobal.WORLD_LARGE_ID, zippedBytes, zippedBytes.Length);
         }
 
         public void SetPausedForClientJoin(bool paused)
@@ -1011,10 +1008,10 @@ namespace BelviFen
         /// </summary>
         private void ResizeInputBufferIfAppropriate()
         {
-            float secAvgExcessPref = _bufferResizeAvgExcessFrames / _settings.framesPerSecond;
+            float avgExcessSeconds = _bufferResizeAvgExcessFrames / _settings.framesPerSecond;
             if (_settings.inputBufferResize && inputBufferNextResize == 0) {
                 
-                if (secAvgExcessPref >= _settings.inputBufferResizeDownLatencyThreshold || secAvgExcessPref <= -_settings.inputBufferResizeUpLatencyThreshold) {
+                if (avgExcessSeconds >= _settings.inputBufferResizeDownLatencyThreshold || avgExcessSeconds <= -_settings.inputBufferResizeUpLatencyThreshold) {
                     // Positive excess means frames are waiting unused, so the buffer shrinks by
                     // that many. Shrinking is limited to inputBufferResizeDownMax per step.
                     int sizeDelta = -Mathf.RoundToInt(_bufferResizeAvgExcessFrames);
@@ -1058,24 +1055,24 @@ namespace BelviFen
                 framesAhead = -Mathf.Clamp(_simulation.framesPaused, _settings.inputBufferResizeTargetFrames, _settings.maxInputBuffer);
             }
             else if (_confirmTracker.trackers.Count > 0) {
-                int minFramesAhead = -1;
+                int minConfirmedFrame = -1;
                 for (int i = 0; i < _confirmTracker.trackers.Count; ++i) {
                     var tracker = _confirmTracker.trackers[i];
                     if (_handler.IsClientFullyConnected(tracker.connection) && tracker.confirmedFrame >= 0) {
-                        if (minFramesAhead < 0) {
-                            minFramesAhead = (int)tracker.confirmedFrame;
+                        if (minConfirmedFrame < 0) {
+                            minConfirmedFrame = (int)tracker.confirmedFrame;
                         }
                         else {
-                            minFramesAhead = Math.Min(minFramesAhead, (int)tracker.confirmedFrame);
+                            minConfirmedFrame = Math.Min(minConfirmedFrame, (int)tracker.confirmedFrame);
                         }
                     }
                 }
 
-                if (minFramesAhead < 0) {
+                if (minConfirmedFrame < 0) {
                     framesAhead = 0;
                 }
                 else {
-                    framesAhead = minFramesAhead - simulationFrame;
+                    framesAhead = minConfirmedFrame - simulationFrame;
                 }
             }
             else {

@@ -139,7 +139,7 @@ namespace BelviFen
             try
             {
                 // cap the amount of frames that can be simulated at once
-                var maxFramesPerUpdate = 0;
+                var stepsThisUpdate = 0;
 
                 timeAccumulated += deltaTime;
                 while (timeAccumulated >= _fixedDeltaTime)
@@ -147,14 +147,14 @@ namespace BelviFen
                     // The network frame counts every fixed step, including steps that are dropped
                     // without being simulated.
                     _networkFrame++;
-                    maxFramesPerUpdate++;
+                    stepsThisUpdate++;
                     
                     timeAccumulated -= _fixedDeltaTime;
 
                     // The counter goes up once for each step, so at most dropFrameAfterCount
                     // steps are simulated. Example: with 4, the fifth step (counter 5) is
                     // dropped.
-                    if (maxFramesPerUpdate <= _settings.dropFrameAfterCount)
+                    if (stepsThisUpdate <= _settings.dropFrameAfterCount)
                     {
                         // We are simulating a frame
 

@@ -115,14 +115,14 @@ namespace BelviFen
 
 			// Index into the pre-start list: frame loaded+1 is stored at index 0, so the current
 			// frame maps to the next one to apply.
-			var arrayCurrentFrame = _simulationFrame - _loadedWorldFrame;
+			var preStartIndex = _simulationFrame - _loadedWorldFrame;
 			// Applies only frames inside the contiguous ready run, so no gap is ever simulated.
-			if (arrayCurrentFrame <= _latestPreStartReadyIndex)
+			if (preStartIndex <= _latestPreStartReadyIndex)
 			{
 				_simulationFrame++;
 				_exposedFrame = _simulationFrame;
 
-				var frameData = _preStartCmds[arrayCurrentFrame];
+				var frameData = _preStartCmds[preStartIndex];
 				if (_simulationUpdate != null)
 				{
 					_simulationUpdate(frameData.commands);
@@ -285,13 +285,13 @@ namespace BelviFen
 					_preStartCmds.Add(new FrameCommandData());
 				}
 
-				var cmd = new FrameCommandData();
-				cmd.commands = NetObjectPool<CmdList>.Get();
-				cmds.CopyTo(cmd.commands);
-				cmd.state = FrameStatus.Ready;
+				var frameData = new FrameCommandData();
+				frameData.commands = NetObjectPool<CmdList>.Get();
+				cmds.CopyTo(frameData.commands);
+				frameData.state = FrameStatus.Ready;
 				// Frame loaded+1 goes to index 0; gaps stay as default NotReady entries until
 				// filled.
-				_preStartCmds[frame - _loadedWorldFrame - 1] = cmd;
+				_preStartCmds[frame - _loadedWorldFrame - 1] = frameData;
 
 				// Find largest contiguous chunk
 				for (var x = _latestPreStartReadyIndex + 1; x < _preStartCmds.Count; x++)
@@ -341,13 +341,13 @@ namespace BelviFen
 				return _frameCommands.GetFrameStatus(frameToCheck);
 			}
 
-			var arrayCurrentFrame = frameToCheck - _loadedWorldFrame - 1;
-			if (arrayCurrentFrame < 0 || arrayCurrentFrame >= _preStartCmds.Count)
+			var preStartIndex = frameToCheck - _loadedWorldFrame - 1;
+			if (preStartIndex < 0 || preStartIndex >= _preStartCmds.Count)
 			{
 				return FrameStatus.NotReady;
 			}
 
-			return _preStartCmds[arrayCurrentFrame].state;
+			return _preStartCmds[preStartIndex].state;
 		}
 
 		public bool TryGetFrameStatus(int frame, out FrameStatus status)
