@@ -20,8 +20,7 @@ namespace BelviFen
             _buffer = new RingBuffer<ArrayEntry>(capacity);
 
             var buffer = _buffer.buffer;
-            var capacity2 = buffer.Length;
-            for (int i = 0; i < capacity2; i++)
+            for (int i = 0; i < buffer.Length; i++)
             {
                 buffer[i] = new ArrayEntry()
                 {

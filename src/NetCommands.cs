@@ -102,8 +102,7 @@ namespace BelviFen
 			if(frame > _commands.lastIndex) {
 				return FrameStatus.NotReady;
 			}
-			var e = _commands.Get(frame);
-			return e.state;
+			return _commands.Get(frame).state;
 		}
 
 		/// <summary>

@@ -44,8 +44,7 @@ namespace BelviFen
 
         public static T GetObject(NetObjHandle<T> handle)
         {
-            var id = handle.id;
-            return _objects[id];
+            return _objects[handle.id];
         }
 
         public static void Clear()

@@ -174,11 +174,11 @@ namespace BelviFen
             manualRegisters.Sort((x,y) => x.Item1.AssemblyQualifiedName.CompareTo(y.Item1.AssemblyQualifiedName));
             // Call methods in order
             object[] parameters = new object[0];
-            foreach (var type in manualRegisters)
+            foreach (var registration in manualRegisters)
             {
                 // Invoked as a static method with no arguments; the named method must have that
                 // shape.
-                type.Item2.Invoke(null, parameters);
+                registration.Item2.Invoke(null, parameters);
             }
         }
         

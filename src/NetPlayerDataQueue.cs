@@ -95,9 +95,9 @@ namespace BelviFen
 
         public int GetClientIndex(ClientConnection client)
         {
-            for (int i = _clientCmds.Count, j = 0; j < i; j++)
+            for (int count = _clientCmds.Count, i = 0; i < count; i++)
             {
-                if (_clientCmds[j].client == client) return j;
+                if (_clientCmds[i].client == client) return i;
             }
 
             return NO_CLIENT_INDEX;
@@ -126,9 +126,9 @@ namespace BelviFen
 
         public void PopulateCommands(CmdList cmdsToPopulate)
         {
-            for (int i = _clientCmds.Count, j = 0; j < i; j++)
+            for (int count = _clientCmds.Count, i = 0; i < count; i++)
             {
-                _clientCmds[j].PopulateCommands(cmdsToPopulate);
+                _clientCmds[i].PopulateCommands(cmdsToPopulate);
             }
         }
 
@@ -138,9 +138,9 @@ namespace BelviFen
             _overallState = FrameStatus.NotReady;
 
             // Release our ClientCmds to the object pool
-            for (int i = _clientCmds.Count, j = 0; j < i; j++)
+            for (int count = _clientCmds.Count, i = 0; i < count; i++)
             {
-                NetObjectPool<ClientCmds>.Release(_clientCmds[j]);
+                NetObjectPool<ClientCmds>.Release(_clientCmds[i]);
             }
             _clientCmds.Clear();
         }

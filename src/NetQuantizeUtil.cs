@@ -40,8 +40,8 @@ namespace BelviFen
 		public static float Unquantize(uint value, float min, float max, int bitLength)
 		{
 			// Reverses Quantize to within one step, (max-min)/2^bits.
-			var num = ((float)value / (uint)(1 << bitLength));
-			return num * (max - min) + min;
+			var fraction = ((float)value / (uint)(1 << bitLength));
+			return fraction * (max - min) + min;
 		}
 	}
 }

@@ -15,7 +15,7 @@ namespace BelviFen
 
         public static int GetBitsForInt(int num)
         {
-            return Mathf.RoundToInt(Mathf.Log((float)Mathf.NextPowerOfTwo(num + 1), 2));
+            return Mathf.RoundToInt(Mathf.Log(Mathf.NextPowerOfTwo(num + 1), 2));
         }
 
         internal static void SerializeMessageWrapper(INetDataWrapper wrapper, ref NetSerializationBuffer buffer)
@@ -126,17 +126,17 @@ namespace BelviFen
         internal static void SerializeCommands(
             SerializationCommandData cmdsData,
             ref NetSerializationBuffer buffer,
-            int numOfCmds)
+            int numOfFrames)
         {
             var cmdQueue = cmdsData.cmdQueue;
             var startFrame = cmdsData.startFrame;
 
             buffer.Write(startFrame);
-            buffer.Write((byte)numOfCmds);
+            buffer.Write((byte)numOfFrames);
 
-            var maxFrames = (int)Mathf.Min(startFrame + 1, numOfCmds);
+            var maxFrames = Mathf.Min(startFrame + 1, numOfFrames);
             var actualFramesCount = 0;
-            var curBitPosition = buffer.bitPosition;
+            var startBitPosition = buffer.bitPosition;
 
             try
             { 
@@ -173,7 +173,7 @@ namespace BelviFen
                     actualFramesCount++;
                 }
 
-                if (actualFramesCount < numOfCmds)
+                if (actualFramesCount < numOfFrames)
                 {
                     var frameHeader = new FrameCommandHeader()
                     {
@@ -184,7 +184,7 @@ namespace BelviFen
             }
             catch(NetworkBufferFullException)
             {
-                var log = string.Format("BUFFER FULL EXCEPTION - Starting position: {0}\n", curBitPosition);
+                var log = string.Format("BUFFER FULL EXCEPTION - Starting position: {0}\n", startBitPosition);
 
                 for (int i = 0; i < maxFrames; i++)
                 {

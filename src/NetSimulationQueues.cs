@@ -115,8 +115,8 @@ namespace BelviFen
         public FrameStatus GetClientState(ClientConnection client, int frame)
         {
             int index = _cmdQueue.GetClientIndex(client, frame);
-            // -1 means the client was not in the list captured when the host began this frame.
-            if (index == -1)
+            // NO_CLIENT_INDEX means the client was not in the list captured when the host began this frame.
+            if (index == ClientsCmdQueue.NO_CLIENT_INDEX)
             {
                 // If the client connection didn't exist when the host began this frame, then they don't exist
                 // for this command queue
@@ -162,7 +162,7 @@ namespace BelviFen
                     int clientIndex = _cmdQueue.GetClientIndex(client, frame);
                     // Commands for a frame that is already ready are ignored, so data sent again
                     // or duplicated does not overwrite it.
-                    if (clientIndex != -1 && _cmdQueue.GetClientState(clientIndex, frame) != FrameStatus.Ready)
+                    if (clientIndex != ClientsCmdQueue.NO_CLIENT_INDEX && _cmdQueue.GetClientState(clientIndex, frame) != FrameStatus.Ready)
                     {
                         // Set commands
                         _cmdQueue.SetClientCommands(clientIndex, clientCmds.commands, frame);
@@ -182,7 +182,7 @@ namespace BelviFen
             for (int i = _cmdQueue.GetMaxFrame(); i >= _cmdQueue.GetMinFrame(); i--)
             {
                 int clientIndex = _cmdQueue.GetClientIndex(client, i);
-                if (clientIndex != -1 && _cmdQueue.GetClientState(clientIndex, i) == FrameStatus.Ready)
+                if (clientIndex != ClientsCmdQueue.NO_CLIENT_INDEX && _cmdQueue.GetClientState(clientIndex, i) == FrameStatus.Ready)
                 {
                     return i;
                 }

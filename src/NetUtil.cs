@@ -24,7 +24,7 @@ namespace BelviFen
 
         public static int GetBitsForInt(int num)
         {
-            return Mathf.RoundToInt((float)Mathf.Log(Mathf.NextPowerOfTwo(num + 1), 2));
+            return Mathf.RoundToInt(Mathf.Log(Mathf.NextPowerOfTwo(num + 1), 2));
         }
 
         public static int GetBytesSpanning(int bits)

@@ -82,7 +82,7 @@ namespace BelviFen
 				_handlers.Add(null);
 			}
 			// Registering the same type again replaces the earlier handler.
-			_handlers[(int)cmdType.id] = new CommandHandler<T>(handler);
+			_handlers[cmdType.id] = new CommandHandler<T>(handler);
 		}
 
 		public void RegisterMessageHandler<T>(INetworkMessageHandler<T> handler) where T : struct, INetworkMessage
@@ -93,20 +93,20 @@ namespace BelviFen
 			{
 				_handlers.Add(null);
 			}
-			_handlers[(int)msgType.id] = new MessageHandler<T>(handler);
+			_handlers[msgType.id] = new MessageHandler<T>(handler);
 		}
 
 		public bool HasCommandHandler<T>() where T : struct, INetworkCommand
 		{
 			var cmdType = NetDataType.GetType<T>();
 			// Checking Count first avoids an out-of-range index for ids above any registered one.
-			return _handlers.Count > cmdType.id && _handlers[(int)cmdType.id] != null;
+			return _handlers.Count > cmdType.id && _handlers[cmdType.id] != null;
 		}
 
 		public bool HasMessageHandler<T>() where T : struct, INetworkMessage
 		{
 			var msgType = NetDataType.GetType<T>();
-			return _handlers.Count > msgType.id && _handlers[(int)msgType.id] != null;
+			return _handlers.Count > msgType.id && _handlers[msgType.id] != null;
 		}
 
 		/// <summary>
@@ -120,14 +120,14 @@ namespace BelviFen
 			{
 				var cmd = cmds.GetCmd(x);
 				var type = cmd.dataType;
-				_handlers[(int)type.id].HandleCommand(cmd, predicting);
+				_handlers[type.id].HandleCommand(cmd, predicting);
 			}
 		}
 
 		public void HandleMessage(INetDataWrapper wrapper)
 		{
 			var type = wrapper.dataType;
-			_handlers[(int)type.id].HandleMessage(wrapper);
+			_handlers[type.id].HandleMessage(wrapper);
 		}
 	}
 }

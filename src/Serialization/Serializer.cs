@@ -65,7 +65,7 @@ namespace BelviFen.Serialization {
         var size = UnsafeUtility.SizeOf<T>();
         CheckReadable(_position, size);
         fixed (byte* src = _buffer) {
-          UnsafeUtility.CopyPtrToStructure((void*)(src + _position), out T value);
+          UnsafeUtility.CopyPtrToStructure(src + _position, out T value);
           _position += size;
           _bitPosition += (size * 8);
           return value;
@@ -88,14 +88,14 @@ namespace BelviFen.Serialization {
           byte firstBits = _buffer[posInBuffer];
           firstBits <<= bitOffsetFromByte;
 
-          byte numBitsToPullFromFirstByte = (byte)(0xff << bitOffsetFromByte);
-          byte numBitsToPullFromSecondByte = (byte)~(numBitsToPullFromFirstByte);
+          byte firstByteMask = (byte)(0xff << bitOffsetFromByte);
+          byte secondByteMask = (byte)~(firstByteMask);
 
           for (int i = 0; i < size; i++) {
             byte temp = NetUtil.RotateBitsLeft(_buffer[posInBuffer + i + 1], bitOffsetFromByte);
 
-            byte msb = (byte)(firstBits & numBitsToPullFromFirstByte);
-            byte lsb = (byte)(temp & numBitsToPullFromSecondByte);
+            byte msb = (byte)(firstBits & firstByteMask);
+            byte lsb = (byte)(temp & secondByteMask);
             byte destVal = (byte)(msb | lsb);
 
             dst[i] = destVal;
@@ -142,14 +142,14 @@ namespace BelviFen.Serialization {
           byte firstBits = _buffer[posInBuffer];
           firstBits <<= bitOffsetFromByte;
 
-          byte numBitsToPullFromFirstByte = (byte)(0xff << bitOffsetFromByte);
-          byte numBitsToPullFromSecondByte = (byte)~(numBitsToPullFromFirstByte);
+          byte firstByteMask = (byte)(0xff << bitOffsetFromByte);
+          byte secondByteMask = (byte)~(firstByteMask);
 
           for (int i = 0; i < bytesLength; i++) {
             byte temp = NetUtil.RotateBitsLeft(_buffer[posInBuffer + i + 1], bitOffsetFromByte);
 
-            byte msb = (byte)(firstBits & numBitsToPullFromFirstByte);
-            byte lsb = (byte)(temp & numBitsToPullFromSecondByte);
+            byte msb = (byte)(firstBits & firstByteMask);
+            byte lsb = (byte)(temp & secondByteMask);
             byte destVal = (byte)(msb | lsb);
 
             dst[i] = destVal;
@@ -219,17 +219,16 @@ namespace BelviFen.Serialization {
         return Read<uint>();
       } else {
         int bufferPos = _bitPosition / 8;
-        int posInBuffer = _bitPosition % 8;
+        int bitOffsetFromByte = _bitPosition % 8;
         int bitsRemaining = bits;
         uint result = 0;
         while (bitsRemaining > 0) {
-          int bitsReadable = 8 - posInBuffer;
+          int bitsReadable = 8 - bitOffsetFromByte;
           int bitsWouldOverflow = bitsRemaining - bitsReadable;
 
-          uint temp = (uint)(_buffer[bufferPos] & (0xff >> posInBuffer));
+          uint temp = (uint)(_buffer[bufferPos] & (0xff >> bitOffsetFromByte));
 
-          // Cast each component to be our generic type <T>, wind back
-          // by whatever bits we missed from overflowing
+          // Wind back by whatever bits we missed from overflowing
           if (bitsWouldOverflow > 0) temp <<= bitsWouldOverflow;
           else temp >>= -bitsWouldOverflow;
 
@@ -239,7 +238,7 @@ namespace BelviFen.Serialization {
           bitsRemaining -= bitsReadable;
 
           // Following bytes are read from their first bit
-          posInBuffer = 0;
+          bitOffsetFromByte = 0;
 
           // We filled that byte, now we move to the next one
           bufferPos++;
@@ -264,17 +263,16 @@ namespace BelviFen.Serialization {
         return Read<ulong>();
       } else {
         int bufferPos = _bitPosition / 8;
-        int posInBuffer = _bitPosition % 8;
+        int bitOffsetFromByte = _bitPosition % 8;
         int bitsRemaining = bits;
         ulong result = 0;
         while (bitsRemaining > 0) {
-          int bitsReadable = 8 - posInBuffer;
+          int bitsReadable = 8 - bitOffsetFromByte;
           int bitsWouldOverflow = bitsRemaining - bitsReadable;
 
-          ulong temp = (ulong)(_buffer[bufferPos] & (0xff >> posInBuffer));
+          ulong temp = (ulong)(_buffer[bufferPos] & (0xff >> bitOffsetFromByte));
 
-          // Cast each component to be our generic type <T>, wind back
-          // by whatever bits we missed from overflowing
+          // Wind back by whatever bits we missed from overflowing
           if (bitsWouldOverflow > 0) temp <<= bitsWouldOverflow;
           else temp >>= -bitsWouldOverflow;
 
@@ -284,7 +282,7 @@ namespace BelviFen.Serialization {
           bitsRemaining -= bitsReadable;
 
           // Following bytes are read from their first bit
-          posInBuffer = 0;
+          bitOffsetFromByte = 0;
 
           // We filled that byte, now we move to the next one
           bufferPos++;
@@ -427,11 +425,11 @@ namespace BelviFen.Serialization {
       } else {
         var size = UnsafeUtility.SizeOf<T>();
         VerifyHasSpace(typeof(T), size * 8);
-        int offset_from_byte = _bitPosition % 8;
+        int bitOffsetFromByte = _bitPosition % 8;
         int posInBuffer = _bitPosition / 8;
 
         var src = (byte*)UnsafeUtility.AddressOf(ref value);
-        if (offset_from_byte == 0) {
+        if (bitOffsetFromByte == 0) {
           fixed (byte* dst = _buffer) {
             UnsafeUtility.MemCpy(dst + posInBuffer, src, size);
           }
@@ -439,15 +437,15 @@ namespace BelviFen.Serialization {
           // If we are not byte-aligned, we must perform some shifting of the bits
 
           // Then we iterate over the argument value
-          byte numBitsToPushIntoFirstByte = (byte)(0xff >> offset_from_byte);
-          byte numBitsToPushIntoSecondByte = (byte)~numBitsToPushIntoFirstByte;
+          byte firstByteMask = (byte)(0xff >> bitOffsetFromByte);
+          byte secondByteMask = (byte)~firstByteMask;
 
           byte temp = _buffer[posInBuffer];
           for (int i = 0; i < size; i++) {
-            byte lsb = NetUtil.RotateBitsRight(src[i], offset_from_byte);
+            byte lsb = NetUtil.RotateBitsRight(src[i], bitOffsetFromByte);
 
-            byte msb = (byte)(temp & numBitsToPushIntoSecondByte);
-            byte lsbAndMask = (byte)(lsb & numBitsToPushIntoFirstByte);
+            byte msb = (byte)(temp & secondByteMask);
+            byte lsbAndMask = (byte)(lsb & firstByteMask);
 
             byte newVal = (byte)(msb | lsbAndMask);
             _buffer[posInBuffer + i] = newVal;
@@ -497,11 +495,11 @@ namespace BelviFen.Serialization {
       }
 
       VerifyHasSpace(typeof(byte[]), bytesLength * 8);
-      int offset_from_byte = _bitPosition % 8;
+      int bitOffsetFromByte = _bitPosition % 8;
       int posInBuffer = _bitPosition / 8;
 
       fixed (byte* src = bytes) {
-        if (offset_from_byte == 0) {
+        if (bitOffsetFromByte == 0) {
           fixed (byte* dst = _buffer) {
             UnsafeUtility.MemCpy(dst + posInBuffer, src, bytesLength);
           }
@@ -509,15 +507,15 @@ namespace BelviFen.Serialization {
           // If we are not byte-aligned, we must perform some shifting of the bits
 
           // Then we iterate over the argument value
-          byte numBitsToPushIntoFirstByte = (byte)(0xff >> offset_from_byte);
-          byte numBitsToPushIntoSecondByte = (byte)~numBitsToPushIntoFirstByte;
+          byte firstByteMask = (byte)(0xff >> bitOffsetFromByte);
+          byte secondByteMask = (byte)~firstByteMask;
 
           byte temp = _buffer[posInBuffer];
           for (int i = 0; i < bytesLength; i++) {
-            byte lsb = NetUtil.RotateBitsRight(src[i], offset_from_byte);
+            byte lsb = NetUtil.RotateBitsRight(src[i], bitOffsetFromByte);
 
-            byte msb = (byte)(temp & numBitsToPushIntoSecondByte);
-            byte lsbAndMask = (byte)(lsb & numBitsToPushIntoFirstByte);
+            byte msb = (byte)(temp & secondByteMask);
+            byte lsbAndMask = (byte)(lsb & firstByteMask);
 
             byte newVal = (byte)(msb | lsbAndMask);
             _buffer[posInBuffer + i] = newVal;
@@ -575,14 +573,14 @@ namespace BelviFen.Serialization {
         Write(value);
       } else {
         int bufferPos = _bitPosition / 8;
-        int posInBuffer = _bitPosition % 8;
+        int bitOffsetFromByte = _bitPosition % 8;
         int bitsRemaining = bits;
 
         while (bitsRemaining > 0) {
-          int bitsWriteable = 8 - posInBuffer;
+          int bitsWriteable = 8 - bitOffsetFromByte;
           int overflow = bitsRemaining - bitsWriteable;
 
-          byte bitMask = (byte)~(0xff >> posInBuffer);
+          byte bitMask = (byte)~(0xff >> bitOffsetFromByte);
           byte curByte;
           if (overflow > 0) curByte = (byte)(value >> overflow);
           else curByte = (byte)(value << -overflow);
@@ -590,7 +588,7 @@ namespace BelviFen.Serialization {
           _buffer[bufferPos] = (byte)((_buffer[bufferPos] & bitMask) | curByte);
           bitsRemaining -= bitsWriteable;
 
-          posInBuffer = 0;
+          bitOffsetFromByte = 0;
           bufferPos += 1;
         }
 
@@ -612,14 +610,14 @@ namespace BelviFen.Serialization {
         Write(value);
       } else {
         int bufferPos = _bitPosition / 8;
-        int posInBuffer = _bitPosition % 8;
+        int bitOffsetFromByte = _bitPosition % 8;
         int bitsRemaining = bits;
 
         while (bitsRemaining > 0) {
-          int bitsWriteable = 8 - posInBuffer;
+          int bitsWriteable = 8 - bitOffsetFromByte;
           int overflow = bitsRemaining - bitsWriteable;
 
-          byte bitMask = (byte)~(0xff >> posInBuffer);
+          byte bitMask = (byte)~(0xff >> bitOffsetFromByte);
           byte curByte;
           if (overflow > 0) curByte = (byte)(value >> overflow);
           else curByte = (byte)(value << -overflow);
@@ -627,7 +625,7 @@ namespace BelviFen.Serialization {
           _buffer[bufferPos] = (byte)((_buffer[bufferPos] & bitMask) | curByte);
           bitsRemaining -= bitsWriteable;
 
-          posInBuffer = 0;
+          bitOffsetFromByte = 0;
           bufferPos += 1;
         }
 

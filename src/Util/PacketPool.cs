@@ -11,7 +11,7 @@ namespace BelviFen.Util {
       if (_pool.Count > 0) {
         return _pool.Pop();
       } else {
-        return new byte[1024];
+        return new byte[NetGlobal.PACKET_SIZE];
       }
     }
 

@@ -19,7 +19,7 @@ namespace BelviFen.Util {
     /// <summary>
     /// Comparison used prior to timestamp to break ties between two elements.
     /// </summary>
-    Comparison<T> _initalCompareFunc;
+    Comparison<T> _initialCompareFunc;
     uint _insertionCounter;
 
     public int Count {
@@ -27,7 +27,7 @@ namespace BelviFen.Util {
     }
 
     public StableHeap(Comparison<T> compareMethod, int capacity) {
-      _initalCompareFunc = compareMethod;
+      _initialCompareFunc = compareMethod;
       _heap = new Heap<HeapEntry<T>>(StableCompareTo, capacity);
     }
 
@@ -58,8 +58,8 @@ namespace BelviFen.Util {
     }
 
     int StableCompareTo(HeapEntry<T> a, HeapEntry<T> b) {
-      var invoke = _initalCompareFunc(a.item, b.item);
-      if (invoke == 0) {
+      var comparison = _initialCompareFunc(a.item, b.item);
+      if (comparison == 0) {
         // If our comparison says these two values are equal,
         // we break the tie w/ our timestamp
         // i.e. whichever was inserted first is prioritized
@@ -69,7 +69,7 @@ namespace BelviFen.Util {
           return -1;
         }
       } else {
-        return invoke;
+        return comparison;
       }
     }
   }
