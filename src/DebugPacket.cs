@@ -88,12 +88,11 @@ namespace BelviFen
             {
                 if (settings.additionalSimulatedLatency > 0f)
                 {
-                    var latencyInSeconds = GetLatencyInSeconds();
                     var queuedPacket = new QueuedPacket
                     {
                         packet = PacketPool.Get(),
                         packetSize = packetSize,
-                        sendAtTime = _totalTime + latencyInSeconds,
+                        sendAtTime = _totalTime + GetLatencyInSeconds(),
                         client = client,
                     };
                     MemUtil.MemCpy(queuedPacket.packet, packet, packetSize);

@@ -80,18 +80,18 @@ namespace BelviFen.NetcodeIO
       if (connInfo.clientId == 0)
       {
         // generate a unique client ID
-        // Local guard against reserved timed-out ID 1
+        // Local guard against the reserved host ID 1
         do
         {
-          // Two random 32-bit halves make the 64-bit ID, with hlf_b as the high word.
-          UInt32 hlf_a = (UInt32)UnityEngine.Random.Range(int.MinValue, int.MaxValue);
-          UInt32 hlf_b = (UInt32)UnityEngine.Random.Range(int.MinValue, int.MaxValue);
+          // Two random 32-bit halves make the 64-bit ID, with highHalf as the high word.
+          UInt32 lowHalf = (UInt32)UnityEngine.Random.Range(int.MinValue, int.MaxValue);
+          UInt32 highHalf = (UInt32)UnityEngine.Random.Range(int.MinValue, int.MaxValue);
 
-          this._id = hlf_b;
+          this._id = highHalf;
           this._id = this._id << 32;
-          this._id |= hlf_a;
+          this._id |= lowHalf;
         }
-        while (this._id == 1 || this._id == 0);
+        while (this._id == ClientConnection.HOST_ID || this._id == ClientConnection.INVALID_ID);
       }
       else
       {
@@ -103,7 +103,7 @@ namespace BelviFen.NetcodeIO
       byte[] connectToken = new global::NetcodeIO.NET.TokenFactory(connInfo.ProtocolID, connInfo.PrivateKey).GenerateConnectToken(new IPEndPoint[]
                   {
                       new IPEndPoint(IPAddress.Parse(connInfo.IPAddress), connInfo.Port)
-                  }, CONNECTION_TIMEOUT, CONNECTION_TIMEOUT, 0, this._id, connInfo.UserData);
+                  }, CONNECTION_TIMEOUT, CONNECTION_TIMEOUT, SEQUENCE_START, this._id, connInfo.UserData);
 
       this._client = new global::NetcodeIO.NET.Client();
       this._client.OnStateChanged += OnStateChanged;
@@ -169,7 +169,7 @@ namespace BelviFen.NetcodeIO
         // Large data is split into chunks that all go through one reused chunk-sized buffer, each
         // sent reliable-ordered.
         this._reliableMsgBuilder.BeginLargeMsg(data, dataSize, 0, id, out int numChunks);
-        byte[] msg = new byte[16000];
+        byte[] msg = new byte[NetcodeIOGlobal.MAX_DATA_STREAM_SIZE];
 
         for (int i = 0; i < numChunks; ++i)
         {
@@ -241,18 +241,18 @@ namespace BelviFen.NetcodeIO
 
     private void OnServerMessage(byte[] payload, int payloadSize)
     {
-      HostMessageData dat = new HostMessageData();
+      HostMessageData message = new HostMessageData();
       // The payload is copied into a pooled buffer because the library's buffer may be reused
       // after this callback, and Update returns it to the pool.
-      dat.payload = global::NetcodeIO.NET.Utils.BufferPool.GetBuffer(payload.Length);
-      dat.payloadSize = payloadSize;
+      message.payload = global::NetcodeIO.NET.Utils.BufferPool.GetBuffer(payload.Length);
+      message.payloadSize = payloadSize;
 
-      GGUtil.MemUtil.MemCpy(dat.payload, payload, payloadSize);
+      GGUtil.MemUtil.MemCpy(message.payload, payload, payloadSize);
 
       // These callbacks may run on another thread, so the queues are locked.
       lock (this._queueHostMessages)
       {
-        this._queueHostMessages.Enqueue(dat);
+        this._queueHostMessages.Enqueue(message);
       }
     }
 
@@ -306,13 +306,13 @@ namespace BelviFen.NetcodeIO
       {
         while (this._queueHostMessages.Count > 0)
         {
-          HostMessageData dat = this._queueHostMessages.Dequeue();
+          HostMessageData message = this._queueHostMessages.Dequeue();
           // The debug settings may drop the packet or hold it back until Update lets it out.
-          if (!this._debug.ClientOnHostPacketReceived(dat.payload, dat.payloadSize, false))
+          if (!this._debug.ClientOnHostPacketReceived(message.payload, message.payloadSize, false))
           {
-            this._reliable.ReceivePacket(dat.payload, dat.payloadSize);
+            this._reliable.ReceivePacket(message.payload, message.payloadSize);
           }
-          global::NetcodeIO.NET.Utils.BufferPool.ReturnBuffer(dat.payload);
+          global::NetcodeIO.NET.Utils.BufferPool.ReturnBuffer(message.payload);
         }
       }
 

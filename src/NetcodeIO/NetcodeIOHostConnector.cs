@@ -47,14 +47,14 @@ namespace BelviFen.NetcodeIO
 
             if (settings.PrivateKey != null)
             {
-                if (settings.PrivateKey.Length != 32)
+                if (settings.PrivateKey.Length != NetcodeIOGlobal.PRIVATE_KEY_LENGTH)
                     throw new ArgumentException(
                         "Private Key length not the correct length: Expect: 32" +
                         $" Actual: {settings.PrivateKey.Length}");
             }
             else
             {
-                settings.PrivateKey = new byte[32];
+                settings.PrivateKey = new byte[NetcodeIOGlobal.PRIVATE_KEY_LENGTH];
             }
 
             _server = new Server(
@@ -137,7 +137,7 @@ namespace BelviFen.NetcodeIO
             var cd = _ccToData[client];
             cd.reliableMsgBuilder.BeginLargeMsg(data, dataSize, 0, id, out int numOfChunks);
 
-            var buffer = new byte[16000];
+            var buffer = new byte[NetcodeIOGlobal.MAX_DATA_STREAM_SIZE];
             for (var i = 0; i < numOfChunks; i++)
             {
                 var chunkSize = cd.reliableMsgBuilder.PopulateLargeChunk(data, dataSize, buffer, i);
@@ -214,14 +214,14 @@ namespace BelviFen.NetcodeIO
             public RemoteClient client;
         }
 
-        private void OnClientMessage(RemoteClient client, byte[] payload, int payloadsize)
+        private void OnClientMessage(RemoteClient client, byte[] payload, int payloadSize)
         {
             var clientData = new ClientMessageData();
             clientData.client = client;
             clientData.payload = BufferPool.GetBuffer(payload.Length);
-            clientData.payloadSize = payloadsize;
+            clientData.payloadSize = payloadSize;
 
-            Array.Copy(payload, clientData.payload, payloadsize);
+            Array.Copy(payload, clientData.payload, payloadSize);
             lock (_queueClientMessages)
             {
                 _queueClientMessages.Enqueue(clientData);
@@ -278,7 +278,7 @@ namespace BelviFen.NetcodeIO
                 {
                     var data = _queueConnects.Dequeue();
 
-                    var ccData = NetcodeIOUtil.CreateClientConnection(data.client);
+                    var clientConnection = NetcodeIOUtil.CreateClientConnection(data.client);
                     var clientData = new NetcodeClientData();
                     clientData.remoteClient = data.client;
                     clientData.reliable = new ReliableNetcode.ReliableEndpoint(data.client.ClientIndex);
@@ -289,10 +289,10 @@ namespace BelviFen.NetcodeIO
                     };
                     clientData.reliable.ReceiveCallback = (datagram, datagramSize, qos) =>
                     {
-                        OnReceivedDatagram(ccData, clientData.reliableMsgBuilder, datagram, datagramSize, qos);
+                        OnReceivedDatagram(clientConnection, clientData.reliableMsgBuilder, datagram, datagramSize, qos);
                     };
-                    _ccToData[ccData] = clientData;
-                    _onClientConnectedCallback?.Invoke(ccData);
+                    _ccToData[clientConnection] = clientData;
+                    _onClientConnectedCallback?.Invoke(clientConnection);
                 }
             }
 
@@ -301,13 +301,13 @@ namespace BelviFen.NetcodeIO
             {
                 while (_queuedDisconnects.Count > 0)
                 {
-                    var client = _queuedDisconnects.Dequeue();
-                    ClientConnection ccData = NetcodeIOUtil.CreateClientConnection(client.client);
+                    var disconnected = _queuedDisconnects.Dequeue();
+                    ClientConnection clientConnection = NetcodeIOUtil.CreateClientConnection(disconnected.client);
 
-                    if (_ccToData.ContainsKey(ccData))
+                    if (_ccToData.ContainsKey(clientConnection))
                    {
-                        _onClientDisconnectedCallback?.Invoke(ccData);
-                        _ccToData.Remove(ccData);
+                        _onClientDisconnectedCallback?.Invoke(clientConnection);
+                        _ccToData.Remove(clientConnection);
                    }
                 }
             }
@@ -318,9 +318,9 @@ namespace BelviFen.NetcodeIO
                 while (_queueClientMessages.Count > 0)
                 {
                     var msg = _queueClientMessages.Dequeue();
-                    var ccData = NetcodeIOUtil.CreateClientConnection(msg.client);
+                    var clientConnection = NetcodeIOUtil.CreateClientConnection(msg.client);
                     // The debug settings may drop the packet or hold it back until Update lets it out.
-                    if (_ccToData.TryGetValue(ccData, out var cd) && !_debug.HostOnClientPacketReceived(ccData, msg.payload, msg.payloadSize, false))
+                    if (_ccToData.TryGetValue(clientConnection, out var cd) && !_debug.HostOnClientPacketReceived(clientConnection, msg.payload, msg.payloadSize, false))
                     {
                         cd.reliable.ReceivePacket(msg.payload, msg.payloadSize);
                     }

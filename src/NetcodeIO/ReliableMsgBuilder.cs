@@ -13,7 +13,7 @@ namespace BelviFen.NetcodeIO
         private int _nextReliableChunk = 0;
         private int _totalReliableChunks = 0;
         private bool _isReceivingLargeBuffer = false;
-        private uint _curLargeMsgId = uint.MaxValue;
+        private uint _curLargeMsgId = NetGlobal.INVALID_LARGE_MSG_ID;
         private int _largeMsgSize = 0;
 
         public byte[] largeMsgBuffer => _curReliableBuffer;
@@ -80,7 +80,7 @@ namespace BelviFen.NetcodeIO
                 return ReliableReceiveResult.ClientProtocolError;
             }
 
-            int chunkEnd = _nextReliableChunk * 16000 + datagramSize;
+            int chunkEnd = _nextReliableChunk * NetcodeIOGlobal.MAX_DATA_STREAM_SIZE + datagramSize;
             if (chunkEnd > _curReliableBuffer.Length)
             {
                 System.Array.Resize(ref _curReliableBuffer, (int)System.Math.Min(_largeMsgSize, System.Math.Max(chunkEnd, 2L * _curReliableBuffer.Length)));
@@ -101,7 +101,7 @@ namespace BelviFen.NetcodeIO
         public void Clear()
         {
             _curReliableBuffer = null;
-            _curLargeMsgId = uint.MaxValue;
+            _curLargeMsgId = NetGlobal.INVALID_LARGE_MSG_ID;
         }
 
         public bool IsReceivingLargeData() => _isReceivingLargeBuffer;
@@ -115,17 +115,17 @@ namespace BelviFen.NetcodeIO
 
         public bool IsLargeMessage(int dataSize)
         {
-            return dataSize > 1024;
+            return dataSize > NetGlobal.PACKET_SIZE;
         }
 
         static int GetNumOfChunksNeeded(int dataSize)
         {
-            return dataSize / 16000 + 1;
+            return dataSize / NetcodeIOGlobal.MAX_DATA_STREAM_SIZE + 1;
         }
 
         private static bool ChunkFits(int bufferSize, byte[] datagram, int datagramSize, int chunkIndex)
         {
-            const int chunkSize = 16000;
+            const int chunkSize = NetcodeIOGlobal.MAX_DATA_STREAM_SIZE;
             long offset = (long)chunkIndex * chunkSize;
             return datagram != null && datagramSize >= 0 && datagramSize <= datagram.Length &&
                    chunkIndex >= 0 && offset + datagramSize <= bufferSize;
@@ -155,7 +155,7 @@ namespace BelviFen.NetcodeIO
 
         public unsafe int PopulateLargeChunk(byte[] origData, int origDataSize, byte[] chunk, int chunkIndex)
         {
-            int chunkSize = 16000;
+            int chunkSize = NetcodeIOGlobal.MAX_DATA_STREAM_SIZE;
             fixed (byte* rawDataPtr = origData)
             fixed (byte* chunkDataPtr = chunk)
             {
@@ -171,7 +171,7 @@ namespace BelviFen.NetcodeIO
                 datagramSize < headerPosition + HEADER_SIZE || datagram.Length < headerPosition + HEADER_SIZE)
             {
                 msgSize = 0;
-                msgId = uint.MaxValue;
+                msgId = NetGlobal.INVALID_LARGE_MSG_ID;
                 return false;
             }
 
@@ -189,7 +189,7 @@ namespace BelviFen.NetcodeIO
             fixed (byte* rawDataPtr = buffer)
             fixed (byte* datagramPtr = datagram)
             {
-                int chunkSize = 16000;
+                int chunkSize = NetcodeIOGlobal.MAX_DATA_STREAM_SIZE;
                 Unity.Collections.LowLevel.Unsafe.UnsafeUtility.MemCpy(rawDataPtr + chunkIndex * chunkSize, datagramPtr, datagramSize);
             }
         }

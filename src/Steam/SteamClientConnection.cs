@@ -126,7 +126,7 @@ namespace BelviFen.Steam
                 
                 // One chunk-sized buffer is reused for every chunk, so each send must finish with
                 // the packet before the next chunk overwrites it.
-                byte[] packet = new byte[16000];
+                byte[] packet = new byte[NetcodeIOGlobal.MAX_DATA_STREAM_SIZE];
                 
                 for (int i = 0; i < chunksCount; i++)
                 {

@@ -167,7 +167,7 @@ namespace BelviFen.Steam
 
             // Each chunk is written into this 16000-byte buffer, so PopulateLargeChunk must never
             // return a size larger than that.
-            byte[] largeChunkBuffer = new byte[16000];
+            byte[] largeChunkBuffer = new byte[NetcodeIOGlobal.MAX_DATA_STREAM_SIZE];
 
             for (int i = 0; i < chunkCount; i++)
             {

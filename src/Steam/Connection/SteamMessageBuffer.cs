@@ -91,16 +91,16 @@ namespace BelviFen.Steam.Connection
             }
         }
 
-        public void Write(byte[] buff, int num)
+        public void Write(byte[] buff, int length)
         {
-            this.Write(num);
-            this.WriteBytes(buff, num);
+            this.Write(length);
+            this.WriteBytes(buff, length);
         }
 
-        public void WriteBytes(byte[] buff, int num)
+        public void WriteBytes(byte[] buff, int length)
         {
-            EnsureCapacity(BufferSize + num);
-            for (int i = 0; i < num; ++i)
+            EnsureCapacity(BufferSize + length);
+            for (int i = 0; i < length; ++i)
             {
                 Buffer[BufferSize++] = buff[i];
             }
@@ -115,31 +115,27 @@ namespace BelviFen.Steam.Connection
         public UInt16 ReadUInt16()
         {
             EnsureReadable(2);
-            UInt16 value = (UInt16)(Buffer[_readPos++] | Buffer[_readPos++] << 8);
-            return value;
+            return (UInt16)(Buffer[_readPos++] | Buffer[_readPos++] << 8);
         }
 
         public Int16 ReadInt16()
         {
             EnsureReadable(2);
-            Int16 value = (Int16)(Buffer[_readPos++] | Buffer[_readPos++] << 8);
-            return value;
+            return (Int16)(Buffer[_readPos++] | Buffer[_readPos++] << 8);
         }
 
         public UInt32 ReadUInt32()
         {
             EnsureReadable(4);
-            UInt32 value = (UInt32)(Buffer[_readPos++] | Buffer[_readPos++] << 8 |
+            return (UInt32)(Buffer[_readPos++] | Buffer[_readPos++] << 8 |
                 Buffer[_readPos++] << 16 | Buffer[_readPos++] << 24);
-            return value;
         }
 
         public Int32 ReadInt32()
         {
             EnsureReadable(4);
-            Int32 value = (Int32)(Buffer[_readPos++] | Buffer[_readPos++] << 8 |
-                Buffer[_readPos++] << 16 | Buffer[_readPos++] << 24);
-            return value;
+            return Buffer[_readPos++] | Buffer[_readPos++] << 8 |
+                Buffer[_readPos++] << 16 | Buffer[_readPos++] << 24;
         }
 
         public char ReadChar()
@@ -149,16 +145,16 @@ namespace BelviFen.Steam.Connection
 
         public string ReadString()
         {
-            int num = ReadInt32();
+            int length = ReadInt32();
             // Each char needs two bytes, so a count larger than half the remaining bytes, or below
             // zero, throws before any allocation.
-            if (num < 0 || num > (BufferSize - _readPos) / 2)
+            if (length < 0 || length > (BufferSize - _readPos) / 2)
             {
                 throw new System.IO.EndOfStreamException("String length exceeds the remaining message data");
             }
-            var chars = new char[num];
+            var chars = new char[length];
 
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < length; i++)
             {
                 chars[i] = this.ReadChar();
             }
@@ -168,11 +164,11 @@ namespace BelviFen.Steam.Connection
 
         public byte[] ReadBuffer()
         {
-            int num = this.ReadInt32();
-            EnsureReadable(num);
-            var buffer = new byte[num];
+            int length = this.ReadInt32();
+            EnsureReadable(length);
+            var buffer = new byte[length];
 
-            for (int i = 0; i < num; ++i)
+            for (int i = 0; i < length; ++i)
             {
                 buffer[i] = Buffer[_readPos++];
             }
@@ -182,20 +178,20 @@ namespace BelviFen.Steam.Connection
 
         public int ReadBuffer(byte[] dest)
         {
-            int num = this.ReadInt32();
+            int length = this.ReadInt32();
             // The length is checked against the remaining data before the destination size.
-            EnsureReadable(num);
-            if (num > dest.Length)
+            EnsureReadable(length);
+            if (length > dest.Length)
             {
                 throw new System.IO.EndOfStreamException("Buffer length exceeds the destination size");
             }
 
-            for (int i = 0; i < num; ++i)
+            for (int i = 0; i < length; ++i)
             {
                 dest[i] = Buffer[_readPos++];
             }
 
-            return num;
+            return length;
         }
 
         public byte[] ReadBytes(int len)
@@ -222,9 +218,9 @@ namespace BelviFen.Steam.Connection
 
         public void ReadBufferInto(SteamMessageBuffer dst)
         {
-            int num = this.ReadInt32();
-            EnsureReadable(num);
-            for (int i = 0; i < num; ++i)
+            int length = this.ReadInt32();
+            EnsureReadable(length);
+            for (int i = 0; i < length; ++i)
             {
                 dst.Write(Buffer[_readPos++]);
             }

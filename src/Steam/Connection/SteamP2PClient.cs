@@ -110,7 +110,7 @@ namespace BelviFen.Steam.Connection
             {
                 _hostResponseTime += dt;
 
-                if(_hostResponseTime >= 60f)
+                if(_hostResponseTime >= SteamDefines.HANDSHAKE_TIMEOUT)
                 {
                     _hostResponseTime = 0;
                     Disconnect(DisconnectReason.Timeout);
@@ -123,7 +123,7 @@ namespace BelviFen.Steam.Connection
             {
                 _hostResponseTime += dt;
 
-                if (_hostResponseTime >= 30f)
+                if (_hostResponseTime >= SteamDefines.CONNECTION_TIMEOUT)
                 {
                     _hostResponseTime = 0;
                     Disconnect(DisconnectReason.Timeout);
@@ -145,7 +145,7 @@ namespace BelviFen.Steam.Connection
                     SteamConnectionDisconnectPayload payload = new SteamConnectionDisconnectPayload { reason = dcReason };
 
                     // Notify host about our disconnect
-                    for (int i = 0; i < 10; i++) // try to send disconnect reliably by redundancy
+                    for (int i = 0; i < SteamDefines.NUM_DISCONNECT_PACKETS; i++) // try to send disconnect reliably by redundancy
                     {
                         SendMessage(SteamConnectionPayloadType.Disconnect, payload, P2PSend.UnreliableNoDelay);
                     }
@@ -181,7 +181,7 @@ namespace BelviFen.Steam.Connection
         private void HandlePacket(Steamworks.Data.P2Packet packet)
         {
             // Packets from any peer other than the connected host are discarded.
-            if ((ulong)packet.SteamId != Host)
+            if (packet.SteamId != Host)
             {
                 Debug.LogWarning("Received a packet from Steam but was not from the host we're connected to. Possibly malicious packet received? Packet will be ignored.");
                 return;
@@ -300,9 +300,9 @@ namespace BelviFen.Steam.Connection
         /// Losing the host from the lobby counts as a host disconnect. This also catches cases
         /// where no disconnect packet arrived.
         /// </summary>
-        private void OnSteamLobbyMemberLeft(Lobby arg1, Friend arg2)
+        private void OnSteamLobbyMemberLeft(Lobby lobby, Friend member)
         {
-            if (arg2.Id == Host)
+            if (member.Id == Host)
             {
                 Debug.LogWarning("Detected host left lobby. Host most likely left game or shut down, disconnecting from host...");
                 Disconnect(DisconnectReason.HostDisconnected);

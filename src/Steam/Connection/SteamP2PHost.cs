@@ -96,11 +96,11 @@ namespace BelviFen.Steam.Connection
             {
                 var remoteClient = _remoteClients[i];
 
-                if (remoteClient.IsConnected && remoteClient.ResponseTimer >= 30.0f)
+                if (remoteClient.IsConnected && remoteClient.ResponseTimer >= SteamDefines.CONNECTION_TIMEOUT)
                 {
                     this.DisconnectClient(remoteClient.Client, DisconnectReason.Timeout);
                 }
-                else if (!remoteClient.IsConnected && remoteClient.ResponseTimer >= 60.0f)
+                else if (!remoteClient.IsConnected && remoteClient.ResponseTimer >= SteamDefines.HANDSHAKE_TIMEOUT)
                 {
                     this.DisconnectClient(remoteClient.Client, DisconnectReason.Timeout);
                 }
@@ -234,7 +234,7 @@ namespace BelviFen.Steam.Connection
 
             bool invokeOnConnection = false;
 
-            bool componentOnClient = false;
+            bool isLobbyMember = false;
 
             // Only current lobby members may connect, and anyone else gets a disconnect and has
             // the session closed.
@@ -242,12 +242,12 @@ namespace BelviFen.Steam.Connection
             {
                 if (member.Id == sender)
                 {
-                    componentOnClient = true;
+                    isLobbyMember = true;
                     break;
                 }
             }
 
-            if (!componentOnClient)
+            if (!isLobbyMember)
             {
                 Debug.LogError($"Got connection request from {sender} but they are not in the lobby");
 
@@ -373,7 +373,7 @@ namespace BelviFen.Steam.Connection
 
                 // The disconnect is sent ten times on an unreliable channel so at least one copy
                 // is likely to arrive before the session closes.
-                for (int i = 0; i < 10; ++i)
+                for (int i = 0; i < SteamDefines.NUM_DISCONNECT_PACKETS; ++i)
                 {
                     this.SendMessage(client, SteamConnectionPayloadType.Disconnect, payload, Steamworks.P2PSend.UnreliableNoDelay);
                 }
@@ -386,19 +386,19 @@ namespace BelviFen.Steam.Connection
             _disconnectedClients.Add(client);
         }
 
-        private void OnSteamLobbyMemberDisconnected(Lobby arg1, Friend arg2)
+        private void OnSteamLobbyMemberDisconnected(Lobby lobby, Friend member)
         {
-            Debug.Log("Steam lobby member left: " + arg2.Name);
+            Debug.Log("Steam lobby member left: " + member.Name);
 
-            if (this.FindClient(arg2.Id) != -1)
+            if (this.FindClient(member.Id) != -1)
             {
-                this.DisconnectClient(arg2.Id, DisconnectReason.Unknown);
+                this.DisconnectClient(member.Id, DisconnectReason.Unknown);
             }
         }
 
-        private void OnSteamLobbyMemberJoined(Lobby arg1, Friend arg2)
+        private void OnSteamLobbyMemberJoined(Lobby lobby, Friend member)
         {
-            Debug.Log("Steam lobby member joined: " + arg2.Name);
+            Debug.Log("Steam lobby member joined: " + member.Name);
         }
 
         private void SteamEventDispatchUtil_OnP2PSessionRequest(SteamId src)
