@@ -133,14 +133,14 @@ namespace Example
         public FullChecksumData CalculateWorldChecksum()
         {
             var checksums = new Dictionary<int, uint>();
-            uint world = 2166136261;
+            uint worldChecksum = 2166136261;
             foreach (var pair in totals)
             {
                 uint entry = (uint)(pair.Key * 31 + (ulong)pair.Value) * 16777619;
                 checksums[(int)pair.Key] = entry;
-                world = (world ^ entry) * 16777619;
+                worldChecksum = (worldChecksum ^ entry) * 16777619;
             }
-            return new FullChecksumData { worldChecksum = world, checksums = checksums };
+            return new FullChecksumData { worldChecksum = worldChecksum, checksums = checksums };
         }
 
         public void Disconnected(DisconnectReason reason)

@@ -194,11 +194,11 @@ namespace BelviFen.Replay {
 
                 for ( int f = beginFrame; f <= endFrame; ++f ) {
 
-                    CmdList tcmds = _record.GetCmds(f);
+                    CmdList recordedCmds = _record.GetCmds(f);
                     CmdList predicted = NetObjectPool<CmdList>.Get();
 
-                    for ( int i = 0; i < tcmds.count; ++i ) {
-                        INetDataWrapper wrap = tcmds.GetCmd( i );
+                    for ( int i = 0; i < recordedCmds.count; ++i ) {
+                        INetDataWrapper wrap = recordedCmds.GetCmd( i );
                         INetworkCommand cmd = wrap.debugData as INetworkCommand;
                         // Only commands marked as predicted are copied into the pooled list.
                         if ( cmd != null && cmd.isPredicted ) {
